@@ -1,0 +1,7 @@
+namespace BelbeRex.Services;
+
+public interface IUndoableAction
+{
+    void Undo();
+    void Redo();
+}
