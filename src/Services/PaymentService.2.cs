@@ -71,7 +71,7 @@ public static class PaymentService
         {
             try
             {
-                return await CheckLicenseAsync(endpoint, requestJson, cancellationToken);
+                return await CheckLicenseAtAsync(endpoint, requestJson, cancellationToken);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -82,7 +82,7 @@ public static class PaymentService
         throw new InvalidOperationException("支付兑换请求失败", lastError);
     }
 
-    private static async Task<PaymentLicenseStatus> CheckLicenseAsync(string endpoint,
+    private static async Task<PaymentLicenseStatus> CheckLicenseAtAsync(string endpoint,
         string requestJson,
         CancellationToken cancellationToken)
     {

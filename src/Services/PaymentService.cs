@@ -8,7 +8,7 @@ public static class OutputService
 
     public static string FormatFileName(string pattern, DateTime now)
     {
-        if (string.IsNullOrWhiteSpace(pattern)) return now.ToString("yyyy-MM-dd_HH-mm-ss-fff");
+        if (string.IsNullOrWhiteSpace(pattern) || pattern == "date_time") return now.ToString("yyyy-MM-dd_HH-mm-ss-fff");
 
         var result = pattern;
         var start = 0;

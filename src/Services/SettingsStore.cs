@@ -202,7 +202,7 @@ public sealed partial class SettingsStore
             template.Name = WatermarkDefaults.LocalizeDefaultName(WatermarkKind.Image, template.Name, uiLanguage);
             if (WatermarkDefaults.IsFactoryDefaultName(WatermarkKind.Image, template.Name) &&
                 template.Rotation == -28 &&
-                template.Pattern == WatermarkPattern.Grid &&
+                template.Pattern == WatermarkPattern.Repeat &&
                 template.Position == WatermarkPosition.BottomRight &&
                 Math.Abs(template.Opacity - 0.55) < 0.001 &&
                 Math.Abs(template.Scale - 1.0) < 0.001)
@@ -284,4 +284,13 @@ public sealed partial class SettingsStore
 
         return settings;
     }
+
+    // Colour of the factory text template before the red default, and the red default itself.
+    const string LegacyDefaultForeground = "#FF333333";
+    const string DefaultForeground = "#FFEC2D2D";
+
+    /// <summary>True for the factory body text of the text template, in either language.</summary>
+    static bool IsWatermarkDefaultBodyText(string? text) =>
+        text == WatermarkDefaults.LocalizeDefaultText(LocalizationService.English) ||
+        text == WatermarkDefaults.LocalizeDefaultText(LocalizationService.Chinese);
 }

@@ -25,6 +25,17 @@ public static class StatsService
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
 
+    static class Events
+    {
+        public const string Launch = "launch";
+    }
+
+    static class Values
+    {
+        public const string Community = "community";
+        public const string Pro = "pro";
+    }
+
     sealed class Payload
     {
         public string InstallId { get; set; } = string.Empty;

@@ -278,7 +278,7 @@ public partial class BatchWatermarkWindow : Window
                 string newName = Path.GetFileNameWithoutExtension(src.Path) + sfx + ext;
                 string target = Path.Combine(outputDir, newName);
                 var rendered = RenderWatermarked(src.Path);
-                OutputService.Save(rendered, target, jpegQuality: 92);
+                OutputService.Save(rendered, target, jpgQuality: 92);
                 ok++;
             }
             catch (Exception ex)

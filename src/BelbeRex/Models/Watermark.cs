@@ -82,6 +82,13 @@ public sealed class WatermarkTemplate
 /// <summary>水印默认设置工厂（强类型集合）。</summary>
 public static class WatermarkDefaults
 {
+    /// <summary>File name of the bundled logo copied into Upload for the default image template.</summary>
+    public const string SeedImageFile = "seed-logo.png";
+    /// <summary>Pack URI of the bundled logo.</summary>
+    public const string SeedImageResourceUri = "pack://application:,,,/BelbeRex;component/Assets/Watermark/seed-logo.png";
+    /// <summary>Date format of the default date/time template.</summary>
+    public const string DefaultDateTimeFormat = "yyyy/MM/dd HH:mm";
+
     /// <summary>Create。</summary>
     public static WatermarkSettings Create()
     {

@@ -4,6 +4,9 @@ namespace BelbeRex.Services;
 
 public static class LocalizationService
 {
+    public const string English = "en";
+    public const string Chinese = "zh";
+
     private static string _currentLanguage = sa.xf.Bf();
     private static ResourceDictionary? _currentDictionary;
 

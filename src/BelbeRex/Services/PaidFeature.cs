@@ -10,5 +10,6 @@ public enum PaidFeature
     WatermarkTemplates,
     CustomStickers,
     UnlimitedDrawingBoard,
-    CustomDateFormat
+    CustomDateFormat,
+    VideoCapture
 }

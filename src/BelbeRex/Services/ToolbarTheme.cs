@@ -7,6 +7,22 @@ namespace BelbeRex.Services;
 /// </summary>
 public static partial class ToolbarTheme
 {
+    // Theme ids: "default" keeps the normal toolbar icons; every other id is a folder
+    // under /Assets/Toolbar/themes/. The older names are aliases of the same ids.
+    public const string Default = "default";
+    public const string Blue = "blue";
+    public const string Pink = "pink";
+    public const string Orange = "orange";
+    public const string Purple = "purple";
+    public const string Green = "green";
+    public const string SteamClassic = Default;
+    public const string Auto = Default;
+    public const string Dark = Blue;
+    public const string DarkGreen = Green;
+    public const string DarkOrange = Orange;
+    public const string DarkPurple = Purple;
+    public const string DarkRed = Pink;
+
     public static string Normalize(string? theme)
     {
         if (string.IsNullOrWhiteSpace(theme) || !Palette.ContainsKey(theme))
