@@ -33,11 +33,6 @@ public partial class App : Application
         // także w OnStartup i podczas tworzenia okna.
         CrashLogger.Install();
 
-        LicenseService.Initialize();
-        // Токен/код виходу могли протухнути з минулого запуску —
-        // одразу актуалізуємо статус (не блокує старт, fail-safe).
-        _ = LicenseService.RefreshOnlineStatusAsync();
-
         try
         {
             LocalizationService.Apply(new SettingsStore().Load().Language);
@@ -47,6 +42,12 @@ public partial class App : Application
             // Локалізація не мусить ламати старт: лишаємо EN за замовчуванням.
             LocalizationService.Apply("en");
         }
+
+        LicenseService.Initialize();
+        // Токен/код виходу могли протухнути з минулого запуску —
+        // одразу актуалізуємо статус (не блокує старт, fail-safe).
+        _ = LicenseService.RefreshOnlineStatusAsync();
+
         base.OnStartup(e);
 
         // Актуалізуємо шляхи/аргументи у вже зареєстрованих інтеграціях
