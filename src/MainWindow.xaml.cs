@@ -9,6 +9,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using BelbeRex.Cli;
 using BelbeRex.Models;
 using BelbeRex.Services;
 
@@ -27,7 +28,7 @@ public partial class MainWindow : Window
 
     private readonly SettingsStore _settingsStore = new();
     private HwndSource? _source;
-    private TrayIconManager? _trayIcon;
+    private WindowsTrayIcon? _trayIcon;
     private WatermarkSettings _settings = WatermarkDefaults.Create();
     private bool _updateAvailable;
     private bool _updateInstallInProgress;      // 正在下载/应用更新时，防止重复触发
@@ -182,8 +183,8 @@ public partial class MainWindow : Window
 
     private void SetupTrayIcon()
     {
-        var icon = TrayIconManager.LoadAppIcon();
-        _trayIcon = new TrayIconManager(new WindowInteropHelper(this).Handle, icon, TrayTooltipText(), 1u);
+        var icon = WindowsTrayIcon.LoadApplicationIcon();
+        _trayIcon = new WindowsTrayIcon(new WindowInteropHelper(this).Handle, icon, TrayTooltipText(), 1u);
         _trayIcon.LeftClick += () => Dispatcher.BeginInvoke(new Action(StartCapture));
         _trayIcon.RightClick += () => Dispatcher.BeginInvoke(new Action(ShowTrayMenu));
         BuildTrayMenu();
@@ -708,7 +709,7 @@ public partial class MainWindow : Window
 
     private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-        if (_trayIcon?.ProcessMessage(msg, lParam) == true)
+        if (_trayIcon?.HandleMessage(msg, lParam) == true)
         {
             handled = true;
             return IntPtr.Zero;

@@ -111,7 +111,7 @@ public sealed partial class TrayMenuWindow : Window
     /// <summary>在鼠标位置右上方显示。</summary>
     public void ShowAtCursor()
     {
-        var p = BelbeRex.Services.Win32.CursorPosition;
+        var p = BelbeRex.Native.MonitorGeometry.CursorPosition;
         ShowAtPoint(p.X, p.Y);
     }
 
@@ -133,7 +133,7 @@ public sealed partial class TrayMenuWindow : Window
         double s = ScaleForPoint(physicalX, physicalY);
 
         // 2) 光标右上方，限制在显示器工作区内
-        var wa = BelbeRex.Services.Win32.GetMonitorWorkArea(physicalX, physicalY, true);
+        var wa = BelbeRex.Native.MonitorGeometry.MonitorBoundsAt(physicalX, physicalY, true);
         double waLeft = wa.Left / s;
         double waTop = wa.Top / s;
         double waRight = wa.Right / s;

@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using BelbeRex.Controls;
 using BelbeRex.Models;
+using BelbeRex.Native;
 using BelbeRex.Services;
 
 namespace BelbeRex;
@@ -350,8 +351,8 @@ public partial class DrawingBoardWindow : Window
             var virtualBounds = ScreenCaptureService.VirtualScreenBounds();
             var scaleX = SystemParameters.VirtualScreenWidth / Math.Max(1d, virtualBounds.Width);
             var scaleY = SystemParameters.VirtualScreenHeight / Math.Max(1d, virtualBounds.Height);
-            var cursor = MonitorHelper.CursorPosition;
-            var screen = MonitorHelper.FromPoint(cursor.X, cursor.Y, false);
+            var cursor = MonitorGeometry.CursorPosition;
+            var screen = MonitorGeometry.MonitorBoundsAt(cursor.X, cursor.Y, false);
             return new Rect(
                 (screen.Left - virtualBounds.Left) * scaleX,
                 (screen.Top - virtualBounds.Top) * scaleY,

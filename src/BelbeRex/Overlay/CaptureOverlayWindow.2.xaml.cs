@@ -1,4 +1,5 @@
 using BelbeRex.Models;
+using BelbeRex.Native;
 using BelbeRex.Services;
 using Microsoft.Win32;
 using System;
@@ -396,7 +397,7 @@ public partial class CaptureOverlayWindow
             var dpi = VisualTreeHelper.GetDpi(this);
             int px = (int)((Left + overlayPoint.X) * dpi.DpiScaleX);
             int py = (int)((Top + overlayPoint.Y) * dpi.DpiScaleY);
-            var m = MonitorInterop.GetMonitorRect(px, py, false);
+            var m = MonitorGeometry.MonitorBoundsAt(px, py, false);
             return new Rect(m.Left / dpi.DpiScaleX - Left, m.Top / dpi.DpiScaleY - Top,
                 m.Width / dpi.DpiScaleX, m.Height / dpi.DpiScaleY);
         }
@@ -413,7 +414,7 @@ public partial class CaptureOverlayWindow
             double centerY = Top + selectionOverlay.Top + selectionOverlay.Height / 2;
             int px = (int)(centerX * dpi.DpiScaleX);
             int py = (int)(centerY * dpi.DpiScaleY);
-            var m = MonitorInterop.GetMonitorRect(px, py, true);
+            var m = MonitorGeometry.MonitorBoundsAt(px, py, true);
             return new Rect(m.Left / dpi.DpiScaleX - Left, m.Top / dpi.DpiScaleY - Top,
                 m.Width / dpi.DpiScaleX, m.Height / dpi.DpiScaleY);
         }
