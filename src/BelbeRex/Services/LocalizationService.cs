@@ -283,6 +283,10 @@ public static class LocalizationService
         ["Base64PaddingTwo"] = new[] { "==", "==" },
         ["Base64PaddingThree"] = new[] { "=", "=" },
         ["LicenseServerInvalid"] = new[] { "invalid", "invalid" },
+        // Pin windows
+        ["Pin.Copy"] = new[] { "Copy", "复制" },
+        ["Pin.Border"] = new[] { "Show border", "显示边框" },
+        ["Pin.Close"] = new[] { "Close", "关闭" },
     };
 
     public static string CurrentLanguage
