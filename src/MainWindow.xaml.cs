@@ -559,7 +559,7 @@ public partial class MainWindow : Window
         _welcomeWindow.Activate();
     }
 
-    private static void OpenPurchaseWindow() => PurchaseLinkService.Open("pro-year");
+    private static void OpenPurchaseWindow() => new PurchaseWindow(default).Show();
 
     private static void OpenWebsite()
     {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
@@ -11,6 +12,7 @@ namespace BelbeRex
 {
     public partial class PurchaseWindow : Window
     {
+        private static readonly HttpClient QrHttp = new() { Timeout = TimeSpan.FromSeconds(15) };
         private readonly DispatcherTimer _paymentPollTimer = new() { Interval = TimeSpan.FromSeconds(2) };
         private CancellationTokenSource? _paymentCancellation;
         private PaymentOrderSession? _paymentOrder;
@@ -110,11 +112,13 @@ namespace BelbeRex
                     channel,
                     LicenseService.MachineId,
                     _paymentCancellation.Token);
+                var qrBytes = await QrHttp.GetByteArrayAsync(
+                    $"{_paymentOrder.QrImageUrl}&_={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}",
+                    _paymentCancellation.Token);
                 var qr = new BitmapImage();
                 qr.BeginInit();
                 qr.CacheOption = BitmapCacheOption.OnLoad;
-                qr.UriSource = new Uri(
-                    $"{_paymentOrder.QrImageUrl}&_={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}");
+                qr.StreamSource = new MemoryStream(qrBytes);
                 qr.EndInit();
                 qr.Freeze();
                 QrImage.Source = qr;

@@ -38,8 +38,8 @@ public static class PaymentService
         return new PaymentOrderSession(
             document.RootElement.GetProperty("orderNo").GetString() ?? "",
             document.RootElement.GetProperty("token").GetString() ?? "",
-            document.RootElement.GetProperty("paymentUrl").GetString() ?? "",
-            document.RootElement.GetProperty("amount").GetString() ?? "");
+            document.RootElement.GetProperty("amount").GetString() ?? "",
+            document.RootElement.GetProperty("paymentUrl").GetString() ?? "");
     }
 
     public static async Task<PaymentOrderStatus> GetOrderStatusAsync(PaymentOrderSession order,
