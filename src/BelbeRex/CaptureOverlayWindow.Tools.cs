@@ -15,7 +15,7 @@ public partial class CaptureOverlayWindow
     private void ImagePositionButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not ToggleButton { Tag: string tag } || !Enum.TryParse<WatermarkPosition>(tag, out var position)) { return; }
-        if (_activeWatermarkKind is WatermarkKind.Logo or WatermarkKind.Avatar && _activeTemplates.TryGetValue(_activeWatermarkKind, out var template))
+        if (_activeWatermarkKind is WatermarkKind.Image or WatermarkKind.DateTime && _activeTemplates.TryGetValue(_activeWatermarkKind, out var template))
         {
             template.Position = position;
             template.Pattern = WatermarkPattern.Single;
@@ -26,7 +26,7 @@ public partial class CaptureOverlayWindow
 
     private void UpdateImagePositionButtons()
     {
-        if (_activeWatermarkKind is not (WatermarkKind.Logo or WatermarkKind.Avatar) || !_activeTemplates.TryGetValue(_activeWatermarkKind, out var template)) { return; }
+        if (_activeWatermarkKind is not (WatermarkKind.Image or WatermarkKind.DateTime) || !_activeTemplates.TryGetValue(_activeWatermarkKind, out var template)) { return; }
         PosBtnTopLeft.IsChecked = template.Position == WatermarkPosition.TopLeft;
         PosBtnTopRight.IsChecked = template.Position == WatermarkPosition.TopRight;
         PosBtnCenter.IsChecked = template.Position == WatermarkPosition.Center;

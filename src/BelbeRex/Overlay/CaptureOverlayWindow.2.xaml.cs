@@ -148,7 +148,7 @@ public partial class CaptureOverlayWindow
         double scaleY = _screenshot.PixelHeight / Math.Max(1, ActualHeight);
         var result = WatermarkRenderer.RenderFinalImage(
             _screenshot, OverlayView.Selection, scaleX, scaleY,
-            _activeTemplates.Values.ToList(), _markers, _annotations, _stickers, 0);
+            _activeTemplates.Values.ToList(), _markers, _annotations, _stickers, _settings.RoundedScreenshot ? 12 : 0);
         ResultImage = result;
         ResultLocation = GetSelectionScreenPixelLocation(scaleX, scaleY);
         // 开启截图历史时，成图写入历史留档。
