@@ -376,9 +376,14 @@ namespace BelbeRex
         private void OnMarqueeCompleted(IReadOnlyList<OcrBlock> blocks)
         {
             var sb = new StringBuilder();
+            var rows = new HashSet<OcrLayoutRow>();
             foreach (var block in blocks)
             {
                 var row = _layout.RowOf(block);
+                if (row != null && !rows.Add(row))
+                {
+                    continue;
+                }
                 var lineText = row?.Text ?? block.Text;
                 if (string.IsNullOrWhiteSpace(lineText))
                 {

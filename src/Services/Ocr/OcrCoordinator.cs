@@ -101,7 +101,7 @@ namespace BelbeRex.Services.Ocr
             // tell a blank image apart from an image without recognisable text.
             var final = lastEmpty ?? new OcrResult();
             final.Failure = OcrImageProbe.IsLikelyBlank(crop)
-                ? OcrFailure.EmptyImage
+                ? OcrFailure.BlankImage
                 : OcrFailure.NoText;
             final.Error = errors.Count == 0 ? null : string.Join(" | ", errors);
             return final;
