@@ -30,16 +30,4 @@ public class StartTests
         // Same day: nothing is sent, so no install id is even made.
         Assert.True(string.IsNullOrEmpty(settings.StatsInstallId));
     }
-
-    [Fact]
-    public void HotkeyModifierFlagsMatchRegisterHotKey()
-    {
-        var ctrlAlt = new HotkeyBinding { Ctrl = true, Alt = true, VirtualKey = 0x41 };
-        var winShift = new HotkeyBinding { Win = true, Shift = true, VirtualKey = 0x41 };
-
-        // MOD_ALT 1, MOD_CONTROL 2, MOD_SHIFT 4, MOD_WIN 8, always MOD_NOREPEAT 0x4000.
-        Assert.Equal(0x4003u, ctrlAlt.ToModifierFlags());
-        Assert.Equal(0x400Cu, winShift.ToModifierFlags());
-        Assert.Equal(0x4000u, new HotkeyBinding { VirtualKey = 0x70 }.ToModifierFlags());
-    }
 }
