@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Media.TextFormatting;
-using ScreenRecorderLib;
 using BelbeRex.Models;
 using BelbeRex.Services;
 

@@ -84,7 +84,7 @@ public partial class CaptureOverlayWindow
         _optFilled = FillToggle.IsChecked == true;
         _optRounded = RoundToggle.IsChecked == true;
         _optMosaicBlock = MosaicRectToggle.IsChecked == true;
-        _arrowStyle = ArrowLineToggle.IsChecked == true ? ArrowStyle.Line : ArrowStyle.Block;
+        _arrowStyle = ArrowLineToggle.IsChecked == true ? ArrowStyle.Line : ArrowStyle.Solid;
         UpdateDashEnabled();
         _toolShapeOptions[_activeTool] = (_optDashed, _optFilled, _optRounded);
 
@@ -255,7 +255,7 @@ public partial class CaptureOverlayWindow
         UpdateDashEnabled();
         var showDrawToggles = _activeTool is AnnotationTool.Pen or AnnotationTool.Arrow or AnnotationTool.Rectangle or AnnotationTool.Ellipse or AnnotationTool.Mosaic;
         ToggleSep.Visibility = showDrawToggles ? Visibility.Visible : Visibility.Collapsed;
-        DrawHint.Text = _activeTool is AnnotationTool.Pen or AnnotationTool.Line ? LocalizationService.T("Cap.Hint.DrawLine") : LocalizationService.T("Cap.Hint.Draw");
+        DrawHint.Text = _activeTool is AnnotationTool.Pen ? LocalizationService.T("Cap.Hint.DrawLine") : LocalizationService.T("Cap.Hint.Draw");
 
         // 马赛克无需调色，只显示粗细。
         ColorSection.Visibility = _activeTool == AnnotationTool.Mosaic ? Visibility.Collapsed : Visibility.Visible;

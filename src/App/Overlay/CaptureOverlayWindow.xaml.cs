@@ -54,13 +54,13 @@ public partial class CaptureOverlayWindow : Window
     private bool _optFilled;
     private bool _optRounded;
     private bool _optMosaicBlock;
-    private ArrowStyle _arrowStyle = ArrowStyle.Simple;
+    private ArrowStyle _arrowStyle = ArrowStyle.Solid;
     private bool _textBgEnabled = false;
     private const double TextBgCornerRadius = 6;
     private const double TextBgPadding = 4;
     private bool _spotEllipse;
     private SpotlightAnnotation? _draggingSpotlight;
-    private NumberStyle _numberStyle = NumberStyle.Number;
+    private NumberStyle _numberStyle = NumberStyle.Arabic;
     private bool _suppressNumStyleEvent;
     private const double DragThreshold = 4;
     private const double HandleHitSize = 8;
@@ -99,7 +99,7 @@ public partial class CaptureOverlayWindow : Window
     private Color _currentColor = Color.FromRgb(0xEC, 0x2D, 0x2D);
     private double _currentThickness = 3;
     private readonly Dictionary<AnnotationTool, double> _toolThickness = new();
-    private readonly Dictionary<AnnotationTool, (bool dashed, bool filled, bool rounded)> _toolShapeOptions = new();
+    private readonly Dictionary<AnnotationTool, (bool Dashed, bool Filled, bool Rounded)> _toolShapeOptions = new();
     private Color _textBgColor = Color.FromRgb(0, 0, 0);
     private double _textBgOpacity = 0.6;
     private double _spotDim = 0.55;

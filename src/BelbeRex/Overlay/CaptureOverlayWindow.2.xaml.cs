@@ -247,7 +247,7 @@ public partial class CaptureOverlayWindow
                 foreach (var r in _uiaTargets)
                 {
                     var bounds = r.Bounds;
-                    if (r.Scope != owner) continue;
+                    if (r.Handle != owner) continue;
                     if (!bounds.Contains(point)) continue;
                     double area = bounds.Width * bounds.Height;
                     if (area < bestArea) { bestArea = area; best = new WindowSnapTarget(IntPtr.Zero, bounds, "", owner, 0); }

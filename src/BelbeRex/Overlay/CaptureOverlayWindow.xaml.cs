@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using BelbeRex.Models;
 using BelbeRex.Services;
 using System.Threading.Tasks;
@@ -77,7 +78,7 @@ public partial class CaptureOverlayWindow
             {
                 var decoded = await Task.Run(() => batch.Select(e =>
                     (e.Item1, e.Item2, e.Item3, Image: e.Item3 == null
-                        ? GetOrLoadStickerBitmap("pack://application:,,,/" + e.Item2, e.Item3)
+                        ? GetOrLoadStickerBitmap("pack://application:,,,/" + e.Item2 + "/" + e.Item1, e.Item3)
                         : LoadFileImage(e.Item3))).ToArray());
 
                 if (version != _stickerLoadVersion || !IsVisible || StickerPanel.Visibility != Visibility.Visible)
@@ -151,13 +152,8 @@ public partial class CaptureOverlayWindow
                     ToolTipService.SetShowDuration(button, 12000);
                     button.Click += (_, _) =>
                     {
-                        SelectTool(AnnotationTool.Sticker);
-                        _stickers.Add(new StickerElement(source)
-                        {
-                            Rect = CurrentSelectionScreenRect()
-                        });
-                        UpdateOverlay();
-                        StickerPanel.Visibility = Visibility.Collapsed;
+                        CloseStickerPanel();
+                        InsertSticker(image);
                     };
 
                     // Right-click custom stickers to move them to the front or delete them
@@ -210,7 +206,7 @@ public partial class CaptureOverlayWindow
             }
         }
 
-        foreach (var path in _settings.StickerImages ?? new List<string>())
+        foreach (var path in (_settings.StickerImages ?? new List<string>()).OrderBy(p => _settings.FrontStickerImages.IndexOf(p) is var i and >= 0 ? i : int.MaxValue))
         {
             if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
             {

@@ -6,7 +6,6 @@ using BelbeRex.Models;
 using BelbeRex.Services;
 using Rect = System.Windows.Rect;
 using Point = System.Windows.Point;
-using MessageBox = BelbeRex.Dialogs.ThemedMessageBox;
 
 namespace BelbeRex;
 public partial class CaptureOverlayWindow : Window
@@ -412,7 +411,7 @@ public partial class CaptureOverlayWindow : Window
     }
 
     private static bool IsDrawingTool(AnnotationTool tool)
-        => tool is AnnotationTool.Freehand or AnnotationTool.Rectangle
+        => tool is AnnotationTool.Pen or AnnotationTool.Rectangle
                   or AnnotationTool.Ellipse or AnnotationTool.Arrow or AnnotationTool.Highlight or AnnotationTool.Mosaic;
 
     private double CurrentBrushDiameter() => _activeTool switch
