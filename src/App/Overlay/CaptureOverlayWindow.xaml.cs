@@ -48,7 +48,7 @@ public partial class CaptureOverlayWindow : Window
     private double _stickerRotateLastAngle;
     private readonly List<StickerElement> _stickers = [];
     private WindowSnapTarget? _hoverSnapTarget;
-    private WatermarkKind _activeWatermarkKind = WatermarkKind.Text;
+    private WatermarkKind _activeWatermarkKind = WatermarkKind.None;
     private AnnotationTool _activeTool = AnnotationTool.None;
     private bool _optDashed;
     private bool _optFilled;

@@ -398,6 +398,7 @@ public partial class CaptureOverlayWindow
             int px = (int)((Left + overlayPoint.X) * dpi.DpiScaleX);
             int py = (int)((Top + overlayPoint.Y) * dpi.DpiScaleY);
             var m = MonitorGeometry.MonitorBoundsAt(px, py, false);
+            if (m.Width <= 0 || m.Height <= 0) throw new InvalidOperationException("MonitorBoundsAt failed");
             return new Rect(m.Left / dpi.DpiScaleX - Left, m.Top / dpi.DpiScaleY - Top,
                 m.Width / dpi.DpiScaleX, m.Height / dpi.DpiScaleY);
         }
@@ -415,6 +416,7 @@ public partial class CaptureOverlayWindow
             int px = (int)(centerX * dpi.DpiScaleX);
             int py = (int)(centerY * dpi.DpiScaleY);
             var m = MonitorGeometry.MonitorBoundsAt(px, py, true);
+            if (m.Width <= 0 || m.Height <= 0) throw new InvalidOperationException("MonitorBoundsAt failed");
             return new Rect(m.Left / dpi.DpiScaleX - Left, m.Top / dpi.DpiScaleY - Top,
                 m.Width / dpi.DpiScaleX, m.Height / dpi.DpiScaleY);
         }

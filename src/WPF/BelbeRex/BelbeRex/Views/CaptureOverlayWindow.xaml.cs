@@ -598,7 +598,7 @@ public partial class CaptureOverlayWindow : Window
     private bool IsInsideToolBars(DependencyObject? node)
     {
         for (var cur = node; cur != null; cur = VisualTreeHelper.GetParent(cur))
-            if (cur == Toolbar || cur == SubBar)
+            if (cur == Toolbar || cur == SubBar || cur == StickerPanel)
                 return true;
         return false;
     }
@@ -615,7 +615,7 @@ public partial class CaptureOverlayWindow : Window
     private bool IsInsideToolbar(DependencyObject? node)
     {
         for (var cur = node; cur != null; cur = VisualTreeHelper.GetParent(cur))
-            if (cur == Toolbar)
+            if (cur == Toolbar || cur == StickerPanel)
                 return true;
         return false;
     }
