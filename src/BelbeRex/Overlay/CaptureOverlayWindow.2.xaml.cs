@@ -247,7 +247,7 @@ public partial class CaptureOverlayWindow
                 foreach (var r in _uiaTargets)
                 {
                     var bounds = r.Bounds;
-                    if (r.Scope != owner) continue;
+                    if (r.Handle != owner) continue;
                     if (!bounds.Contains(point)) continue;
                     double area = bounds.Width * bounds.Height;
                     if (area < bestArea) { bestArea = area; best = new WindowSnapTarget(IntPtr.Zero, bounds, "", owner, 0); }
@@ -398,6 +398,7 @@ public partial class CaptureOverlayWindow
             int px = (int)((Left + overlayPoint.X) * dpi.DpiScaleX);
             int py = (int)((Top + overlayPoint.Y) * dpi.DpiScaleY);
             var m = MonitorGeometry.MonitorBoundsAt(px, py, false);
+            if (m.Width <= 0 || m.Height <= 0) throw new InvalidOperationException("MonitorBoundsAt failed");
             return new Rect(m.Left / dpi.DpiScaleX - Left, m.Top / dpi.DpiScaleY - Top,
                 m.Width / dpi.DpiScaleX, m.Height / dpi.DpiScaleY);
         }
@@ -415,6 +416,7 @@ public partial class CaptureOverlayWindow
             int px = (int)(centerX * dpi.DpiScaleX);
             int py = (int)(centerY * dpi.DpiScaleY);
             var m = MonitorGeometry.MonitorBoundsAt(px, py, true);
+            if (m.Width <= 0 || m.Height <= 0) throw new InvalidOperationException("MonitorBoundsAt failed");
             return new Rect(m.Left / dpi.DpiScaleX - Left, m.Top / dpi.DpiScaleY - Top,
                 m.Width / dpi.DpiScaleX, m.Height / dpi.DpiScaleY);
         }

@@ -6,7 +6,6 @@ using BelbeRex.Models;
 using BelbeRex.Services;
 using Rect = System.Windows.Rect;
 using Point = System.Windows.Point;
-using MessageBox = BelbeRex.Dialogs.ThemedMessageBox;
 
 namespace BelbeRex;
 public partial class CaptureOverlayWindow : Window
@@ -412,7 +411,7 @@ public partial class CaptureOverlayWindow : Window
     }
 
     private static bool IsDrawingTool(AnnotationTool tool)
-        => tool is AnnotationTool.Freehand or AnnotationTool.Rectangle
+        => tool is AnnotationTool.Pen or AnnotationTool.Rectangle
                   or AnnotationTool.Ellipse or AnnotationTool.Arrow or AnnotationTool.Highlight or AnnotationTool.Mosaic;
 
     private double CurrentBrushDiameter() => _activeTool switch
@@ -599,7 +598,7 @@ public partial class CaptureOverlayWindow : Window
     private bool IsInsideToolBars(DependencyObject? node)
     {
         for (var cur = node; cur != null; cur = VisualTreeHelper.GetParent(cur))
-            if (cur == Toolbar || cur == SubBar)
+            if (cur == Toolbar || cur == SubBar || cur == StickerPanel)
                 return true;
         return false;
     }
@@ -616,7 +615,7 @@ public partial class CaptureOverlayWindow : Window
     private bool IsInsideToolbar(DependencyObject? node)
     {
         for (var cur = node; cur != null; cur = VisualTreeHelper.GetParent(cur))
-            if (cur == Toolbar)
+            if (cur == Toolbar || cur == StickerPanel)
                 return true;
         return false;
     }
