@@ -368,6 +368,8 @@ public static class LocalizationService
         // Drawing board
         ["Board.Control.Hint"] = new[] { "Control mode: clicks go through to the desktop", "控制模式：鼠标可操作桌面" },
         ["Board.Control.Exit"] = new[] { "Back to drawing", "返回画板" },
+        // Capture overlay
+        ["Cap.ColorCopied"] = new[] { "Color copied", "颜色已复制" },
     };
 
     public static string CurrentLanguage
