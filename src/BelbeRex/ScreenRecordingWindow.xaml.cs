@@ -499,7 +499,7 @@ public partial class ScreenRecordingWindow : Window
     private const int WS_EX_TRANSPARENT = 0x20;
     private const int WS_EX_LAYERED = 0x80000;
 
-    private static void MakeClickThrough(Window window)
+    internal static void MakeClickThrough(Window window)
     {
         var hwnd = new WindowInteropHelper(window).Handle;
         if (hwnd == IntPtr.Zero)
