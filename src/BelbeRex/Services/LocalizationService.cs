@@ -370,6 +370,13 @@ public static class LocalizationService
         ["Board.Control.Exit"] = new[] { "Back to drawing", "返回画板" },
         // Capture overlay
         ["Cap.ColorCopied"] = new[] { "Color copied", "颜色已复制" },
+        // Long screenshot
+        ["LongShot.Hint"] = new[] { "Scroll the content slowly; each settled view is added.", "缓慢滚动内容，每次停稳的画面都会拼接进来。" },
+        ["LongShot.HeightFmt"] = new[] { "Stitched: {0} px", "已拼接：{0} 像素" },
+        ["LongShot.Rewound"] = new[] { "Scrolled back up — scroll down to continue.", "已向上回滚，请继续向下滚动。" },
+        ["LongShot.Gap"] = new[] { "Scrolled too far — scroll back a little.", "滚动过快，请稍微往回滚动。" },
+        ["LongShot.Limit"] = new[] { "Maximum length reached. Click ✓ to finish.", "已达到最大长度，点击 ✓ 完成。" },
+        ["LongShot.CaptureFailedFmt"] = new[] { "Capture failed: {0}", "截取失败：{0}" },
     };
 
     public static string CurrentLanguage
