@@ -17,7 +17,7 @@ namespace BelbeRex;
 public partial class DrawingBoardWindow : Window
 {
     private readonly record struct LaserTrailSample(Point Point, long Tick, int StrokeId);
-    private static readonly Color[] PaletteColors =
+    internal static readonly Color[] PaletteColors =
     [
         Color.FromRgb(236, 45, 45),
         Color.FromRgb(255, 138, 22),

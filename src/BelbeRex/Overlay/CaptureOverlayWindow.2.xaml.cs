@@ -118,22 +118,9 @@ public partial class CaptureOverlayWindow
 
     private BitmapSource? CropSelectionRaw()
     {
-        var selection = OverlayView.Selection;
-        if (selection.IsEmpty || selection.Width < 1 || selection.Height < 1) return null;
-
         double scaleX = _screenshot.PixelWidth / Math.Max(1, ActualWidth);
         double scaleY = _screenshot.PixelHeight / Math.Max(1, ActualHeight);
-        var pixelRect = new Int32Rect(
-            Math.Clamp((int)Math.Round(selection.X * scaleX), 0, Math.Max(0, _screenshot.PixelWidth - 1)),
-            Math.Clamp((int)Math.Round(selection.Y * scaleY), 0, Math.Max(0, _screenshot.PixelHeight - 1)),
-            Math.Max(1, (int)Math.Round(selection.Width * scaleX)),
-            Math.Max(1, (int)Math.Round(selection.Height * scaleY)));
-        pixelRect.Width = Math.Min(pixelRect.Width, _screenshot.PixelWidth - pixelRect.X);
-        pixelRect.Height = Math.Min(pixelRect.Height, _screenshot.PixelHeight - pixelRect.Y);
-
-        var cropped = new CroppedBitmap(_screenshot, pixelRect);
-        cropped.Freeze();
-        return cropped;
+        return WatermarkRenderer.Crop(_screenshot, OverlayView.Selection, scaleX, scaleY);
     }
 
     /// <summary>
