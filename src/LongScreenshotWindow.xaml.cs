@@ -16,8 +16,8 @@ namespace BelbeRex;
 public partial class LongScreenshotWindow : Window
 {
     private const int CaptureIntervalMs = 120;
-    private const double FrameThickness = 2.5;
-    private const double FrameGap = 3.0;
+    private const double FrameThickness = ScreenRecordingWindow.FrameThickness;
+    private const double FrameGap = ScreenRecordingWindow.FrameGap;
     private const double PanelGap = 8.0;
     private const uint WdaExcludeFromCapture = 0x11;
 
@@ -79,29 +79,8 @@ public partial class LongScreenshotWindow : Window
     private void CreateRegionFrame()
     {
         var selection = SelectionScreenDip();
-        var outset = FrameThickness + FrameGap;
-        _frame = new Window
-        {
-            WindowStyle = WindowStyle.None,
-            AllowsTransparency = true,
-            Background = Brushes.Transparent,
-            ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = false,
-            ShowActivated = false,
-            Topmost = true,
-            IsHitTestVisible = false,
-            Left = selection.Left - outset,
-            Top = selection.Top - outset,
-            Width = selection.Width + outset * 2,
-            Height = selection.Height + outset * 2,
-            Content = new Border
-            {
-                BorderBrush = new SolidColorBrush(Color.FromRgb(0x25, 0x63, 0xEB)),
-                BorderThickness = new Thickness(FrameThickness),
-            },
-        };
-        _frame.Show();
-        ScreenRecordingWindow.MakeClickThrough(_frame);
+        _frame = ScreenRecordingWindow.ShowRegionFrame(selection.Left, selection.Top, selection.Width, selection.Height,
+            Color.FromRgb(0x25, 0x63, 0xEB));
     }
 
     // Beside the selection (right, else left, else over its right edge), as tall as it within limits.

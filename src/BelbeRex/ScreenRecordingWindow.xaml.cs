@@ -32,8 +32,8 @@ public partial class ScreenRecordingWindow : Window
     private bool _restartRequested;
     private bool _finishing;
 
-    private const double FrameThickness = 2.5;
-    private const double FrameGap = 3.0;
+    internal const double FrameThickness = 2.5;
+    internal const double FrameGap = 3.0;
 
     public ScreenRecordingWindow(Rect selectionInOverlay, WatermarkSettings settings)
     {
@@ -88,7 +88,13 @@ public partial class ScreenRecordingWindow : Window
     private void CreateRegionFrame()
     {
         var (left, top, width, height) = SelectionScreenDip();
-        _frame = new Window
+        _frame = ShowRegionFrame(left, top, width, height, Color.FromRgb(0xE0, 0x35, 0x2B));
+    }
+
+    // Click-through border just outside a region in screen DIPs (also the long screenshot's frame).
+    internal static Window ShowRegionFrame(double left, double top, double width, double height, Color color)
+    {
+        var frame = new Window
         {
             WindowStyle = WindowStyle.None,
             AllowsTransparency = true,
@@ -104,13 +110,14 @@ public partial class ScreenRecordingWindow : Window
             Height = height + (FrameThickness + FrameGap) * 2,
             Content = new System.Windows.Controls.Border
             {
-                BorderBrush = new SolidColorBrush(Color.FromRgb(0xE0, 0x35, 0x2B)),
+                BorderBrush = new SolidColorBrush(color),
                 BorderThickness = new Thickness(FrameThickness),
                 Background = Brushes.Transparent,
             },
         };
-        _frame.Show();
-        MakeClickThrough(_frame);
+        frame.Show();
+        MakeClickThrough(frame);
+        return frame;
     }
 
     // Control bar below region
