@@ -107,7 +107,6 @@ public partial class SettingsWindow : Window
             reset.Content = T("Settings.Hotkey.Reset");
         }
 
-        AutoCopyCheck.Content = T("Settings.AutoCopy");
         AutoSaveCheck.Content = T("Settings.AutoSave");
         SaveFolderLabel.Text = T("Settings.SaveFolder");
         SaveFormatLabel.Text = T("Settings.SaveFormat");
@@ -186,7 +185,6 @@ public partial class SettingsWindow : Window
             ShowHotkey(i);
         }
 
-        AutoCopyCheck.IsChecked = _settings.AutoCopyAfterCapture;
         AutoSaveCheck.IsChecked = _settings.AutoSaveAfterCapture;
         SaveFolderBox.Text = _settings.DefaultSaveDirectory ?? "";
         Select(SaveFormatCombo, _settings.DefaultSaveFormat.ToString());
@@ -336,7 +334,6 @@ public partial class SettingsWindow : Window
         _settings.CaptureHotkeySecondary = _hotkeys[1];
         _settings.PinHotkey = _hotkeys[2];
 
-        _settings.AutoCopyAfterCapture = AutoCopyCheck.IsChecked == true;
         _settings.AutoSaveAfterCapture = AutoSaveCheck.IsChecked == true;
         _settings.DefaultSaveDirectory = string.IsNullOrWhiteSpace(SaveFolderBox.Text) ? null : SaveFolderBox.Text.Trim();
         _settings.DefaultSaveFormat = SelectedEnum(SaveFormatCombo, _settings.DefaultSaveFormat);

@@ -122,5 +122,5 @@ public partial class App : Application
     private static string[] ExtractImageFiles(string[] args) =>
         args.Where(a => !a.StartsWith("--", StringComparison.Ordinal) &&
                         File.Exists(a) &&
-                        ImageExtensions.Contains(Path.GetExtension(a).ToLowerInvariant())).ToArray();
+                        ImageExtensions.Contains(Path.GetExtension(a).ToLowerInvariant())).Select(Path.GetFullPath).ToArray();
 }

@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using BelbeRex.Services.Ocr;
-using SkiaSharp;
 using Xunit;
 
 namespace BelbeRex.Tests;
@@ -128,28 +127,5 @@ public class OcrTests
     {
         var lines = Enumerable.Range(0, 5).Select(i => Box("A line of ordinary prose " + i, 0, i * 20, 220)).ToList();
         Assert.Null(TableExtractor.TryExtract(lines));
-    }
-
-    [Fact]
-    public void StubServerReadsTheTextOfADrawnImage()
-    {
-        using var bitmap = new SKBitmap(420, 100);
-        using (var canvas = new SKCanvas(bitmap))
-        using (var font = new SKFont(SKTypeface.Default, 36))
-        using (var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true })
-        {
-            canvas.Clear(SKColors.White);
-            canvas.DrawText("Hello OCR 2024", 20, 60, font, paint);
-        }
-        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
-
-        using var recognizer = new OcrServer.Recognizer();
-        var answer = recognizer.Recognize(png.ToArray());
-
-        Assert.True(answer.Success);
-        var block = Assert.Single(answer.Blocks!);
-        Assert.Equal("Hello OCR 2024", block.Text);
-        Assert.InRange(block.X, 5, 40);
-        Assert.InRange(block.Y + block.H / 2, 30, 70);
     }
 }

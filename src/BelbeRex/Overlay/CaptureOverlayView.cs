@@ -30,7 +30,6 @@ public sealed class CaptureOverlayView : FrameworkElement
     private static readonly Pen WhitePen = Frozen(new Pen(Brushes.White, 1));
     private static readonly Pen DashedAccentPen = Frozen(new Pen(AccentBrush, 1) { DashStyle = DashStyles.Dash });
     private static readonly Typeface UiTypeface = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
-    private static readonly Typeface BadgeTypeface = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
 
     public BitmapSource? Screenshot { get; set; }
     public Rect Selection { get; set; } = Rect.Empty;
@@ -97,16 +96,11 @@ public sealed class CaptureOverlayView : FrameworkElement
         {
             dc.PushClip(new RectangleGeometry(selection));
             var annotations = PreviewAnnotation is null ? Annotations : Annotations.Append(PreviewAnnotation).ToList();
-            DrawSpotlights(dc, selection, annotations);
+            WatermarkRenderer.DrawSpotlights(dc, selection, annotations);
             AnnotationRenderer.Draw(dc, annotations, Screenshot, area);
             foreach (var marker in Markers)
-                DrawBadge(dc, marker.Center, marker.Size, marker.Color, marker.Label(), 1);
-            foreach (var sticker in Stickers)
-            {
-                dc.PushTransform(new RotateTransform(sticker.Rotation, sticker.Center.X, sticker.Center.Y));
-                dc.DrawImage(sticker.Image, sticker.Bounds);
-                dc.Pop();
-            }
+                WatermarkRenderer.DrawMarker(dc, marker.Center, marker.Size, marker.Color, marker.Label(), 1, PixelsPerDip);
+            WatermarkRenderer.DrawStickers(dc, Stickers);
             foreach (var template in ActiveTemplates)
                 WatermarkRenderer.DrawWatermark(dc, selection, template);
             dc.Pop();
@@ -119,7 +113,7 @@ public sealed class CaptureOverlayView : FrameworkElement
             if (!SelectedTextRect.IsEmpty)
                 DrawTextFrame(dc);
             if (NumberPreviewCenter is { } ghost)
-                DrawBadge(dc, ghost, NumberPreviewSize, NumberPreviewColor, NumberPreviewLabel, 0.6);
+                WatermarkRenderer.DrawMarker(dc, ghost, NumberPreviewSize, NumberPreviewColor, NumberPreviewLabel, 0.6, PixelsPerDip);
             if (!string.IsNullOrEmpty(ToolHint))
                 DrawPill(dc, ToolHint, new Point(selection.Left + 8, selection.Top + 8));
         }
@@ -128,21 +122,6 @@ public sealed class CaptureOverlayView : FrameworkElement
             DrawBrushCursor(dc, brush);
         if (MagnifierPoint is { } magnifier && Screenshot is not null)
             DrawMagnifier(dc, magnifier, area);
-    }
-
-    // 聚光：选区内除各聚光区外整体压暗（取最大的暗度），与成图一致。
-    private static void DrawSpotlights(DrawingContext dc, Rect selection, IEnumerable<Annotation> annotations)
-    {
-        Geometry dim = new RectangleGeometry(selection);
-        double opacity = 0;
-        foreach (var spot in annotations.OfType<SpotlightAnnotation>())
-        {
-            Geometry spotHole = spot.IsEllipse ? new EllipseGeometry(spot.Bounds) : new RectangleGeometry(spot.Bounds);
-            dim = new CombinedGeometry(GeometryCombineMode.Exclude, dim, spotHole);
-            opacity = Math.Max(opacity, spot.DimOpacity);
-        }
-        if (opacity > 0)
-            dc.DrawGeometry(new SolidColorBrush(Color.FromArgb((byte)Math.Round(Math.Clamp(opacity, 0, 1) * 255), 0, 0, 0)), null, dim);
     }
 
     // 选区边框、8 个把手与像素尺寸。
@@ -189,19 +168,6 @@ public sealed class CaptureOverlayView : FrameworkElement
         dc.DrawLine(AccentPen, new Point(center.X, box.Top), knob);
         dc.DrawEllipse(Brushes.White, AccentPen, knob, 6, 6);
         dc.Pop();
-    }
-
-    // 序号圆章（与成图的 DrawMarker 同样式）。
-    private void DrawBadge(DrawingContext dc, Point center, double size, Color color, string label, double opacity)
-    {
-        if (opacity < 1)
-            dc.PushOpacity(opacity);
-        dc.DrawEllipse(new SolidColorBrush(color), null, center, size / 2, size / 2);
-        var text = new FormattedText(label, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, BadgeTypeface,
-            size * (label.Length > 2 ? 1.0 / label.Length : 0.5), Brushes.White, PixelsPerDip);
-        dc.DrawText(text, new Point(center.X - text.Width / 2, center.Y - text.Height / 2));
-        if (opacity < 1)
-            dc.Pop();
     }
 
     // 画笔/橡皮落点圈：马赛克与橡皮用黑白双圈，其余用当前颜色。

@@ -716,7 +716,7 @@ public partial class CaptureOverlayWindow
         var ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
 
         // Undo / Redo.
-        if (ctrl && e.Key == Key.Z)
+        if (ctrl && e.Key == Key.Z && !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
         {
             _undoStack.Undo();
             e.Handled = true;

@@ -63,6 +63,8 @@ internal static class ScreenCaptureService
             };
             if (GetDIBits(memoryDc, bitmap, 0, (uint)height, pixels, ref header, 0) == 0)
                 throw new InvalidOperationException("GetDIBits failed");
+            for (var i = 3; i < pixels.Length; i += 4)
+                pixels[i] = 255; // GDI leaves the alpha byte 0
         }
         finally
         {
