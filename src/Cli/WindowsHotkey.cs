@@ -58,12 +58,12 @@ internal sealed class WindowsTrayIcon : IDisposable
     /// <summary>
     /// 窗口过程：处理托盘图标的鼠标事件
     /// 应在自定义窗口类的 WndProc 中调用。
-    /// 当 wParam == WM_TRAYICON 时表示是托盘消息。
+    /// 传入的是消息号 msg（不是 wParam）：msg == WM_TRAYICON 时表示是托盘消息，鼠标事件在 lParam 的低位字。
     /// </summary>
     /// <returns>如果该消息是托盘消息返回 true</returns>
-    public bool HandleMessage(int wParam, nint lParam)
+    public bool HandleMessage(int msg, nint lParam)
     {
-        if (wParam != WM_TRAYICON)
+        if (msg != WM_TRAYICON)
         {
             return false;
         }

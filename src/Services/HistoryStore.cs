@@ -55,14 +55,15 @@ public sealed class HistoryStore {
     _ = Task.Run(ConsumeWritesAsync);
   }
 
-  public List<HistoryEntry> List() {
+  /// <param name="throwIfUnreadable">写索引前读取时为 true：索引读不出就抛出，而不是当成空历史覆盖它。</param>
+  public List<HistoryEntry> List(bool throwIfUnreadable = false) {
     lock (_writeLock) {
       try {
         if (!File.Exists(_indexPath)) return [];
         var json = File.ReadAllText(_indexPath);
         var list = JsonSerializer.Deserialize<List<HistoryEntry>>(json) ?? [];
         return list.OrderByDescending(e => e.Time).ToList();
-      } catch { return []; }
+      } catch when (!throwIfUnreadable) { return []; }
     }
   }
 
@@ -114,7 +115,9 @@ public sealed class HistoryStore {
           DeleteSafe(fullPath); DeleteSafe(thumbPath);
           return;
         }
-        var all = List();
+        List<HistoryEntry> all;
+        try { all = List(throwIfUnreadable: true); }
+        catch { DeleteSafe(fullPath); DeleteSafe(thumbPath); throw; }
         all.Insert(0, meta);
         WriteIndexAndTrim(all);
       }
@@ -175,7 +178,7 @@ public sealed class HistoryStore {
         DeleteSafe(t.FullFile);
         DeleteSafe(t.ThumbFile);
       }
-      all.RemoveAll(x => idSet.Contains(x.Id));
+      if (all.RemoveAll(x => idSet.Contains(x.Id)) == 0) return;
       WriteIndex(all);
       deleted = true;
     }

@@ -38,7 +38,7 @@ public static class PaymentService
         return new PaymentOrderSession(
             document.RootElement.GetProperty("orderNo").GetString() ?? "",
             document.RootElement.GetProperty("token").GetString() ?? "",
-            document.RootElement.GetProperty("amount").GetString() ?? "",
+            document.RootElement.TryGetProperty("expiresUtc", out var expires) ? expires.GetString() ?? "" : "",
             document.RootElement.GetProperty("paymentUrl").GetString() ?? "");
     }
 

@@ -60,11 +60,15 @@ public sealed class HistoryStoreTests : IDisposable
     }
 
     [Fact]
-    public void UnreadableIndexIsAnEmptyHistory()
+    public void UnreadableIndexIsAnEmptyHistoryAndIsNotOverwritten()
     {
-        File.WriteAllText(Path.Combine(_folder, "history.json"), "{ not json");
+        var index = Path.Combine(_folder, "history.json");
+        File.WriteAllText(index, "{ not json");
 
         Assert.Empty(_store.List());
+        Assert.Throws<JsonException>(() => _store.List(throwIfUnreadable: true));   // what a new entry's write reads
+        _store.DeleteMany(["a"]);
+        Assert.Equal("{ not json", File.ReadAllText(index));
     }
 
     [Fact]

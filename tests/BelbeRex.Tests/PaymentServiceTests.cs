@@ -47,7 +47,7 @@ public sealed class PaymentServiceTests : IDisposable
     [Fact]
     public async Task CreateOrderPostsTheOrderAndReadsTheQrAddress()
     {
-        Answer(200, """{"success":true,"orderNo":"BX1","token":"t1","paymentUrl":"http://127.0.0.1/qr?o=BX1","amount":"39.9"}""");
+        Answer(200, """{"success":true,"orderNo":"BX1","token":"t1","paymentUrl":"http://127.0.0.1/qr?o=BX1","amount":39.9,"expiresUtc":"2026-12-11T12:15:00Z"}""");
 
         var order = await PaymentService.CreateOrderAsync("pro-year", "a@b.example", "wechat", "M-1", CancellationToken.None);
 
@@ -56,7 +56,7 @@ public sealed class PaymentServiceTests : IDisposable
         Assert.Equal(("belberex", "pro-year", "a@b.example", "wechat", "desktop", "M-1"),
             (body.GetProperty("productId").GetString(), body.GetProperty("plan").GetString(), body.GetProperty("email").GetString(),
              body.GetProperty("channel").GetString(), body.GetProperty("source").GetString(), body.GetProperty("machineId").GetString()));
-        Assert.Equal(("BX1", "t1", "http://127.0.0.1/qr?o=BX1"), (order.OrderNo, order.Token, order.QrImageUrl));
+        Assert.Equal(("BX1", "t1", "2026-12-11T12:15:00Z", "http://127.0.0.1/qr?o=BX1"), (order.OrderNo, order.Token, order.ExpiresUtc, order.QrImageUrl));
     }
 
     [Fact]

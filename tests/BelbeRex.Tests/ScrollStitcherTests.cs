@@ -117,7 +117,7 @@ public class ScrollStitcherTests
             Assert.Equal(Added, Add(stitcher, frame));
         }
 
-        Assert.Equal(band, stitcher.FixedBands.Bottom);
+        Assert.Equal((band, band), (stitcher.FixedBands.Top, stitcher.FixedBands.Bottom));
         Assert.Equal(Height - band + 360, stitcher.StitchedHeight);
     }
 

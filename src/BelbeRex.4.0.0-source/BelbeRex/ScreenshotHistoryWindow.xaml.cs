@@ -362,7 +362,11 @@ public partial class ScreenshotHistoryWindow : Window
             var dir = System.IO.Path.GetDirectoryName(dlg.FileName);
             if (!string.IsNullOrEmpty(dir)) OutputService.LastSaveDirectory = dir;
         }
-        catch (Exception ex) { CrashLogger.Log(ex, "History.Save"); }
+        catch (Exception ex)
+        {
+            CrashLogger.Log(ex, "History.Save");
+            MessageBox.Show(this, ex.Message, LocalizationService.T("History.Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void DeleteEntry(HistoryEntry e)

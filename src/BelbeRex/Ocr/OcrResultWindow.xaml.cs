@@ -30,6 +30,7 @@ namespace BelbeRex
 
         private OcrLayout _layout = OcrLayout.Empty;
         private string _sourceText = string.Empty;
+        private string _displayedText = string.Empty;
         private OcrLayoutSettings _layoutSettings;
         private bool _updatingText;
         private bool _busy;
@@ -172,6 +173,7 @@ namespace BelbeRex
                 }
                 displayed += t.Markdown.TrimEnd();
             }
+            _displayedText = displayed;
             _updatingText = true;
             try
             {
@@ -182,6 +184,12 @@ namespace BelbeRex
                 _updatingText = false;
             }
 
+            // The source text now stands in the box, so the translation toggle goes back with it.
+            if (_showingTranslation)
+            {
+                _showingTranslation = false;
+                TranslateBallButton.Content = LocalizationService.T("Ocr.TransBall");
+            }
             _linkValid = true;
             _lastLinkIndex = -1;
             if (keepCaret && keepIndex <= displayed.Length)
@@ -692,7 +700,7 @@ namespace BelbeRex
                 _updatingText = true;
                 try
                 {
-                    ResultBox.Text = _sourceText;
+                    ResultBox.Text = _displayedText;
                 }
                 finally
                 {

@@ -384,7 +384,17 @@ public partial class CaptureOverlayWindow
             {
                 return;
             }
-            OutputService.Save(bitmap, dialog.FileName, _settings.JpgQuality);
+            try
+            {
+                OutputService.Save(bitmap, dialog.FileName, _settings.JpgQuality);
+            }
+            catch (Exception ex)
+            {
+                // The capture stays open so that another path can be chosen.
+                CrashLogger.Log(ex, "Save");
+                MessageBox.Show(this, ex.Message, LocalizationService.T("Common.Save"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             // Persist the chosen directory so next capture opens here.
             try
@@ -510,8 +520,17 @@ public partial class CaptureOverlayWindow
                         encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 95 };
                     }
                     encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(resultBitmap));
-                    using var fileStream = System.IO.File.Create(dialog.FileName);
-                    encoder.Save(fileStream);
+                    try
+                    {
+                        using var fileStream = System.IO.File.Create(dialog.FileName);
+                        encoder.Save(fileStream);
+                    }
+                    catch (Exception ex)
+                    {
+                        // The image is already on the clipboard and in the history.
+                        CrashLogger.Log(ex, "LongScreenshot.Save");
+                        MessageBox.Show(ex.Message, LocalizationService.T("Common.Save"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    }
                 }
             }
         }

@@ -356,7 +356,8 @@ public sealed class ScrollStitcher
         if (height < MinimumFixedPixels || _frames.Count < 2)
             return false;
         var first = _frames[0];
-        var lastFrame = _frames[^1];
+        // The last frame keeps only its rows below the fixed top; its whole grab is the previous bytes.
+        var lastFrame = new CapturedFrame(_previousBytes!, 0, 0, 0, 0);
         var start = fromTop ? 0 : _frameHeight - height;
         var end = fromTop ? height : _frameHeight;
         var comparableRows = Math.Max(1, height / 64);

@@ -324,8 +324,9 @@ public static class ClipboardImageService
             var drawingVisual = new DrawingVisual();
             using (var drawingContext = drawingVisual.RenderOpen())
             {
-                drawingContext.DrawRectangle(System.Windows.Media.Brushes.White, null, new System.Windows.Rect(0.0, 0.0, bitmap.PixelWidth, bitmap.PixelHeight));
-                drawingContext.DrawImage(bitmap, new System.Windows.Rect(0.0, 0.0, bitmap.PixelWidth, bitmap.PixelHeight));
+                // Sizes in DIPs: the target below renders them at the image's own DPI, one pixel for one pixel.
+                drawingContext.DrawRectangle(System.Windows.Media.Brushes.White, null, new System.Windows.Rect(0.0, 0.0, bitmap.Width, bitmap.Height));
+                drawingContext.DrawImage(bitmap, new System.Windows.Rect(0.0, 0.0, bitmap.Width, bitmap.Height));
             }
             var renderTargetBitmap = new RenderTargetBitmap(bitmap.PixelWidth, bitmap.PixelHeight, bitmap.DpiX, bitmap.DpiY, PixelFormats.Pbgra32);
             renderTargetBitmap.Render(drawingVisual);
