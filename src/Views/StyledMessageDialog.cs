@@ -1,6 +1,5 @@
 using System.Windows;
 using BelbeRex.Services;
-using BelbeRex.Services.MacClone;
 
 namespace BelbeRex.Views;
 

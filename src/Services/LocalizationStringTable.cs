@@ -1,8 +1,8 @@
 using System.Runtime.InteropServices;
 using System.Text;
-namespace sa;
+namespace BelbeRex.Services;
 [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-internal partial class xf
+internal partial class LocalizationStringTable
 {
 	internal static byte[] arg;
 

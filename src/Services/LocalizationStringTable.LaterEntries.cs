@@ -1,7 +1,7 @@
-namespace sa {
+namespace BelbeRex.Services {
     using System;
     
-    internal partial class xf {
+    internal partial class LocalizationStringTable {
 
         public static string dG() {
             return arh[376] ?? ari(376, 9607, 9);
