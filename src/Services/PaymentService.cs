@@ -1,91 +1,125 @@
-using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using BelbeRex.Models;
 
 namespace BelbeRex.Services;
 
-public static class OutputService
+public static class PaymentService
 {
-    public static string? LastSaveDirectory { get; set; }
+    private const string DefaultEndpoint = "https://shop.example/payment.php";
 
-    public static string FormatFileName(string pattern, DateTime now)
+    private static readonly HttpClient Http = new()
     {
-        if (string.IsNullOrWhiteSpace(pattern) || pattern == "date_time") return now.ToString("yyyy-MM-dd_HH-mm-ss-fff");
+        Timeout = TimeSpan.FromSeconds(15)
+    };
 
-        var result = pattern;
-        var start = 0;
-        while ((start = result.IndexOf('{', start)) != -1)
+    private static string Endpoint =>
+        Environment.GetEnvironmentVariable("BELBEREX_PAYMENT_ENDPOINT") ?? DefaultEndpoint;
+
+    public static async Task<PaymentOrderSession> CreateOrderAsync(string plan,
+        string email,
+        string channel,
+        string machineId,
+        CancellationToken cancellationToken)
+    {
+        var requestJson = JsonSerializer.Serialize(new PaymentOrderRequest
         {
-            var end = result.IndexOf('}', start);
-            if (end < 0) break;
+            Plan = plan,
+            Email = email,
+            Channel = channel,
+            MachineId = machineId
+        });
 
-            var token = result.Substring(start + 1, end - start - 1);
-            string replacement;
+        using var response = await Http.PostAsync(Endpoint + "?action=create",
+            new StringContent(requestJson, Encoding.UTF8, "application/json"), cancellationToken);
+        using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
+        EnsureSuccess(response, document.RootElement);
+        return new PaymentOrderSession(
+            document.RootElement.GetProperty("orderNo").GetString() ?? "",
+            document.RootElement.GetProperty("token").GetString() ?? "",
+            document.RootElement.TryGetProperty("expiresUtc", out var expires) ? expires.GetString() ?? "" : "",
+            document.RootElement.GetProperty("paymentUrl").GetString() ?? "");
+    }
+
+    public static async Task<PaymentOrderStatus> GetOrderStatusAsync(PaymentOrderSession order,
+        CancellationToken cancellationToken)
+    {
+        var url = Endpoint + "?action=status&orderNo=" + Uri.EscapeDataString(order.OrderNo) +
+                  "&token=" + Uri.EscapeDataString(order.Token);
+        using var response = await Http.GetAsync(url, cancellationToken);
+        using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
+        EnsureSuccess(response, document.RootElement);
+        return new PaymentOrderStatus(
+            document.RootElement.GetProperty("status").GetString() ?? "",
+            document.RootElement.TryGetProperty("activationKey", out var key) ? key.GetString() : null,
+            document.RootElement.TryGetProperty("feature", out var feature) && feature.GetBoolean());
+    }
+
+    public static async Task<PaymentLicenseStatus> CheckLicenseAsync(string activationKey,
+        string machineId,
+        CancellationToken cancellationToken)
+    {
+        var requestJson = JsonSerializer.Serialize(new PaymentLicenseRequest
+        {
+            ActivationKey = activationKey,
+            MachineId = machineId
+        });
+
+        Exception? lastError = null;
+        foreach (var endpoint in EndpointCandidates())
+        {
             try
             {
-                replacement = now.ToString(token);
+                return await CheckLicenseAtAsync(endpoint, requestJson, cancellationToken);
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                replacement = token;
+                lastError = ex;
             }
-
-            result = result.Substring(0, start) + replacement + result.Substring(end + 1);
-            start += replacement.Length;
         }
 
-        foreach (var ch in Path.GetInvalidFileNameChars())
-        {
-            result = result.Replace(ch, '_');
-        }
-
-        return result;
+        throw new InvalidOperationException("支付兑换请求失败", lastError);
     }
 
-    public static string GetExtensionFor(BelbeRex.Models.SaveFormat format)
+    private static async Task<PaymentLicenseStatus> CheckLicenseAtAsync(string endpoint,
+        string requestJson,
+        CancellationToken cancellationToken)
     {
-        return format switch
-        {
-            BelbeRex.Models.SaveFormat.Jpg => ".jpg",
-            _ => ".png",
-        };
+        using var response = await Http.PostAsync(endpoint + "?action=coupon_verify",
+            new StringContent(requestJson, Encoding.UTF8, "application/json"), cancellationToken);
+        using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
+
+        EnsureSuccess(response, document.RootElement);
+
+        var feature = document.RootElement.TryGetProperty("active", out var active) && active.GetBoolean();
+        var status = document.RootElement.TryGetProperty("status", out var licenseStatus)
+            ? licenseStatus.GetString() ?? ""
+            : "";
+
+        return new PaymentLicenseStatus(
+            feature,
+            status,
+            document.RootElement.TryGetProperty("expireDate", out var expireDate) ? expireDate.GetString() : null);
     }
 
-    public static System.Windows.Media.Imaging.BitmapEncoder CreateEncoderFor(string filePath, int jpgQuality)
+    private static IEnumerable<string> EndpointCandidates()
     {
-        var ext = Path.GetExtension(filePath);
-        if (string.Equals(ext, ".jpg", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(ext, ".jpeg", StringComparison.OrdinalIgnoreCase))
+        yield return Endpoint;
+        if (!string.Equals(Endpoint, DefaultEndpoint, StringComparison.OrdinalIgnoreCase))
         {
-            return new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = Math.Clamp(jpgQuality, 30, 100) };
+            yield return DefaultEndpoint;
         }
-        return new System.Windows.Media.Imaging.PngBitmapEncoder();
     }
 
-    public static string BuildDefaultFilePath(BelbeRex.Models.WatermarkSettings settings, string fallbackDirectory)
+    private static void EnsureSuccess(HttpResponseMessage response, JsonElement root)
     {
-        var dir = !string.IsNullOrWhiteSpace(settings.DefaultSaveDirectory) && Directory.Exists(settings.DefaultSaveDirectory)
-            ? settings.DefaultSaveDirectory
-            : fallbackDirectory;
-        Directory.CreateDirectory(dir);
-
-        var baseName = FormatFileName(settings.FileNamePattern, DateTime.Now);
-        var ext = GetExtensionFor(settings.DefaultSaveFormat);
-        var candidate = Path.Combine(dir, baseName + ext);
-        var n = 1;
-        while (File.Exists(candidate))
+        if (response.IsSuccessStatusCode && root.TryGetProperty("success", out var success) && success.GetBoolean())
         {
-            candidate = Path.Combine(dir, $"{baseName}_{n}{ext}");
-            n++;
+            return;
         }
-        return candidate;
-    }
 
-    public static void Save(System.Windows.Media.Imaging.BitmapSource bitmap, string filePath, int jpgQuality)
-    {
-        var encoder = CreateEncoderFor(filePath, jpgQuality);
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
-        using (var fs = File.Create(filePath))
-        {
-            encoder.Save(fs);
-        }
+        var message = root.TryGetProperty("message", out var text) ? text.GetString() : null;
+        throw new InvalidOperationException(string.IsNullOrWhiteSpace(message) ? "支付接口返回失败" : message);
     }
 }
