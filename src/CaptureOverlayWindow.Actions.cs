@@ -67,8 +67,8 @@ public partial class CaptureOverlayWindow
         // Collect the matching sticker entries first; images are decoded later.
         var entries = EnumerateLibraryStickers()
             .Where(e => string.IsNullOrWhiteSpace(filter) ||
-                        e.Item1.Contains(filter!, StringComparison.OrdinalIgnoreCase) ||
-                        e.Item2.Contains(filter!, StringComparison.OrdinalIgnoreCase))
+                        e.Name.Contains(filter!, StringComparison.OrdinalIgnoreCase) ||
+                        e.Pack.Contains(filter!, StringComparison.OrdinalIgnoreCase))
             .ToArray();
 
         // Decode thumbnails in batches of ten off the UI thread.
@@ -77,9 +77,9 @@ public partial class CaptureOverlayWindow
             foreach (var batch in entries.Chunk(10))
             {
                 var decoded = await Task.Run(() => batch.Select(e =>
-                    (e.Item1, e.Item2, e.Item3, Image: e.Item3 == null
-                        ? GetOrLoadStickerBitmap("pack://application:,,,/" + e.Item2 + "/" + e.Item1, e.Item3)
-                        : LoadFileImage(e.Item3))).ToArray());
+                    (e.Name, e.Pack, e.CustomPath, Image: e.CustomPath == null
+                        ? GetOrLoadStickerBitmap("pack://application:,,,/" + e.Pack + "/" + e.Name, e.CustomPath)
+                        : LoadFileImage(e.CustomPath))).ToArray());
 
                 if (version != _stickerLoadVersion || !IsVisible || StickerPanel.Visibility != Visibility.Visible)
                 {
@@ -324,8 +324,8 @@ public partial class CaptureOverlayWindow
         try
         {
             // Always use the system Pictures folder at copy time.
-            var desktop = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
-            var filePath = OutputService.BuildDefaultFilePath(_settings, desktop);
+            var picturesFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+            var filePath = OutputService.BuildDefaultFilePath(_settings, picturesFolder);
             OutputService.Save(bitmap, filePath, _settings.JpgQuality);
             return true;
         }
@@ -355,8 +355,8 @@ public partial class CaptureOverlayWindow
         {
             try
             {
-                var desktop = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
-                var filePath = OutputService.BuildDefaultFilePath(_settings, desktop);
+                var picturesFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+                var filePath = OutputService.BuildDefaultFilePath(_settings, picturesFolder);
                 OutputService.Save(bitmap, filePath, _settings.JpgQuality);
             }
             catch (Exception ex)

@@ -474,13 +474,13 @@ namespace BelbeRex
             }
             var editingKind = _activeWatermarkKind;
             var wnd = new SettingsWindow(_settingsStore, _settings) { Owner = this };
-            wnd.SettingsSaved += (Action<WatermarkSettings>)(updated =>
+            wnd.SettingsSaved += updated =>
             {
                 _settings.TextTemplates = updated.TextTemplates.Select(template => template.Clone()).ToList();
                 _settings.ImageTemplates = updated.ImageTemplates.Select(template => template.Clone()).ToList();
                 _settings.DateTimeTemplates = updated.DateTimeTemplates.Select(template => template.Clone()).ToList();
                 RefreshTemplateCombo();
-            });
+            };
             wnd.Show();
             wnd.FocusWatermarkEditor(editingKind, addNew: true);
         }
@@ -570,13 +570,13 @@ namespace BelbeRex
         {
             bool annotationActive = _activeTool != AnnotationTool.None;
             bool watermarkActive = _activeWatermarkKind != WatermarkKind.None;
-            bool eraserSubBarActive = annotationActive && _activeTool != AnnotationTool.Eraser;
+            bool annotationSubBarActive = annotationActive && _activeTool != AnnotationTool.Eraser;
             bool watermarkSubBarActive = !annotationActive && watermarkActive;
 
-            SubBar.Visibility = eraserSubBarActive || watermarkSubBarActive
+            SubBar.Visibility = annotationSubBarActive || watermarkSubBarActive
                 ? Visibility.Visible
                 : Visibility.Collapsed;
-            AnnotationOptions.Visibility = eraserSubBarActive ? Visibility.Visible : Visibility.Collapsed;
+            AnnotationOptions.Visibility = annotationSubBarActive ? Visibility.Visible : Visibility.Collapsed;
             if (AnnotationOptions.Visibility == Visibility.Visible)
                 UpdateAnnotationOptionControls();
 

@@ -147,8 +147,8 @@ public partial class CaptureOverlayWindow
                 var entry = new HistoryEntry
                 {
                     Time = DateTime.Now,
-                    X = (int)Math.Round((double)Left + OverlayView.Selection.X),
-                    Y = (int)Math.Round((double)Top + OverlayView.Selection.Y),
+                    X = (int)Math.Round(Left + OverlayView.Selection.X),
+                    Y = (int)Math.Round(Top + OverlayView.Selection.Y),
                     W = result.PixelWidth, H = result.PixelHeight,
                     Elements = _annotations.Count + _markers.Count + _stickers.Count,
                     SourceKey = _captureSourceKey,
@@ -165,11 +165,11 @@ public partial class CaptureOverlayWindow
     {
         double sx = scaleX ?? _screenshot.PixelWidth / Math.Max(1, ActualWidth);
         double sy = scaleY ?? _screenshot.PixelHeight / Math.Max(1, ActualHeight);
-        var virtual_ = ScreenCaptureService.VirtualScreenBounds();
+        var virtualScreen = ScreenCaptureService.VirtualScreenBounds();
         var rect = OverlayView.Selection;
         return new ScreenPixelPoint(
-            virtual_.Left + (int)Math.Round(rect.X * sx),
-            virtual_.Top + (int)Math.Round(rect.Y * sy));
+            virtualScreen.Left + (int)Math.Round(rect.X * sx),
+            virtualScreen.Top + (int)Math.Round(rect.Y * sy));
     }
 
     private void UpdateOverlay()
@@ -261,8 +261,6 @@ public partial class CaptureOverlayWindow
             ownerZ = t.ZOrder;
             owner = t.TopLevel;
         }
-        if (owner == IntPtr.Zero) return IntPtr.Zero;
-
         return owner;
     }
 
@@ -280,8 +278,7 @@ public partial class CaptureOverlayWindow
     }
 
     /// <summary>清空当前选区里面的所有内容（标注/贴纸/文本/撤销），但保留选区本身。
-    /// 换选区或退回初态时调，防止上一个选区的内容串进来（见 SelectRect）。
-    /// 入口符号：_markers/_annotations/_stickers/_selectedSticker/_selectedMarker/_selectedText/_undoStack。</summary>
+    /// 换选区或退回初态时调，防止上一个选区的内容串进来（见 SelectRect）。</summary>
     private void ClearSelectionContent()
     {
         _markers.Clear();
@@ -343,7 +340,7 @@ public partial class CaptureOverlayWindow
         e.Handled = true;
     }
 
-    /// <summary>拖动到目标坐标，夹逼在选区所在显示器内（入口符号：Toolbar/Canvas/GetSelectionMonitorBounds）。</summary>
+    /// <summary>拖动到目标坐标，夹逼在选区所在显示器内。</summary>
     private void MoveToolbarTo(double left, double top)
     {
         Toolbar.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
@@ -544,12 +541,12 @@ public partial class CaptureOverlayWindow
         var rect = OverlayView.Selection;
         if (rect.IsEmpty) return SelectionHit.None;
 
-        bool nearLeft = Math.Abs(point.X - rect.Left) <= 8;
-        bool nearRight = Math.Abs(point.X - rect.Right) <= 8;
-        bool nearTop = Math.Abs(point.Y - rect.Top) <= 8;
-        bool nearBottom = Math.Abs(point.Y - rect.Bottom) <= 8;
-        bool inX = point.X >= rect.Left - 8 && point.X <= rect.Right + 8;
-        bool inY = point.Y >= rect.Top - 8 && point.Y <= rect.Bottom + 8;
+        bool nearLeft = Math.Abs(point.X - rect.Left) <= HandleHitSize;
+        bool nearRight = Math.Abs(point.X - rect.Right) <= HandleHitSize;
+        bool nearTop = Math.Abs(point.Y - rect.Top) <= HandleHitSize;
+        bool nearBottom = Math.Abs(point.Y - rect.Bottom) <= HandleHitSize;
+        bool inX = point.X >= rect.Left - HandleHitSize && point.X <= rect.Right + HandleHitSize;
+        bool inY = point.Y >= rect.Top - HandleHitSize && point.Y <= rect.Bottom + HandleHitSize;
 
         if (nearLeft && nearTop) return SelectionHit.TopLeft;
         if (nearRight && nearTop) return SelectionHit.TopRight;

@@ -214,7 +214,7 @@ public partial class CaptureOverlayWindow : Window
         // 文字复制拖动：原文字保持不动，复制出的新文字跟随鼠标
         if (_textCopySource != null)
         {
-            if ((point - _textCopyStart).Length <= 4)
+            if ((point - _textCopyStart).Length <= DragThreshold)
                 return;
             var copy = (TextAnnotation)_textCopySource.Clone();
             _textCopySource = null;
@@ -327,7 +327,7 @@ public partial class CaptureOverlayWindow : Window
             return;
         }
 
-        if (_mouseDownForSelection && !_isSelecting && (point - _dragStart).Length > 4)
+        if (_mouseDownForSelection && !_isSelecting && (point - _dragStart).Length > DragThreshold)
         {
             _isSelecting = true;
             _hoverSnapTarget = null;
@@ -370,8 +370,8 @@ public partial class CaptureOverlayWindow : Window
             {
                 if (_selectedText != null)
                 {
-                    var th = HitTestTextHandle(point);
-                    if (th != TextHandle.None) { Cursor = CursorForTextHandle(th); ClearBrushCursor(); }
+                    var handle = HitTestTextHandle(point);
+                    if (handle != TextHandle.None) { Cursor = CursorForTextHandle(handle); ClearBrushCursor(); }
                     else Cursor = HitTestText(point) != null ? System.Windows.Input.Cursors.SizeAll : System.Windows.Input.Cursors.IBeam;
                 }
                 else Cursor = HitTestText(point) != null ? System.Windows.Input.Cursors.SizeAll : System.Windows.Input.Cursors.IBeam;
@@ -514,7 +514,7 @@ public partial class CaptureOverlayWindow : Window
             _activeHit = SelectionHit.None;
             OverlayView.MagnifierPoint = null;
             Mouse.Capture(null);
-            if (OverlayView.Selection.Width < 8 || OverlayView.Selection.Height < 8)
+            if (OverlayView.Selection.Width < MinSelectionSize || OverlayView.Selection.Height < MinSelectionSize)
             {
                 OverlayView.Selection = Rect.Empty;
                 Toolbar.Visibility = Visibility.Hidden;
@@ -550,7 +550,7 @@ public partial class CaptureOverlayWindow : Window
         _isSelecting = false;
         Mouse.Capture(null);
         var finalRect = OverlayView.Selection;
-        if (finalRect.Width < 8 || finalRect.Height < 8)
+        if (finalRect.Width < MinSelectionSize || finalRect.Height < MinSelectionSize)
         {
             OverlayView.Selection = Rect.Empty;
             Toolbar.Visibility = Visibility.Hidden;

@@ -169,8 +169,8 @@ public partial class CaptureOverlayWindow
         _selectedText.BackgroundEnabled = _textBgEnabled;
         _selectedText.BackgroundColor = $"#FF{_textBgColor.R:X2}{_textBgColor.G:X2}{_textBgColor.B:X2}";
         _selectedText.BackgroundOpacity = _textBgOpacity;
-        _selectedText.BackgroundCornerRadius = 6;
-        _selectedText.BackgroundPadding = 4;
+        _selectedText.BackgroundCornerRadius = TextBgCornerRadius;
+        _selectedText.BackgroundPadding = TextBgPadding;
     }
 
     private void ApplyTextBgDefaults(TextAnnotation target)
@@ -178,8 +178,8 @@ public partial class CaptureOverlayWindow
         target.BackgroundEnabled = _textBgEnabled;
         target.BackgroundColor = $"#FF{_textBgColor.R:X2}{_textBgColor.G:X2}{_textBgColor.B:X2}";
         target.BackgroundOpacity = _textBgOpacity;
-        target.BackgroundCornerRadius = 6;
-        target.BackgroundPadding = 4;
+        target.BackgroundCornerRadius = TextBgCornerRadius;
+        target.BackgroundPadding = TextBgPadding;
     }
 
     // 箭头 block 头为实心填充，“虚线”选项在此无意义 → 仅 line 头时可用，block 头时禁用并取消。
@@ -424,9 +424,9 @@ public partial class CaptureOverlayWindow
     {
         var localPoint = UnrotatePoint(point, sticker.Center, sticker.Rotation);
         var b = sticker.Bounds;
-        const double hs = 18;
+        const double handleSize = 18;
         // 右下角缩放手柄。
-        var resizeHandle = new Rect(b.Right - hs / 2, b.Bottom - hs / 2, hs, hs);
+        var resizeHandle = new Rect(b.Right - handleSize / 2, b.Bottom - handleSize / 2, handleSize, handleSize);
         return resizeHandle.Contains(localPoint);
     }
 
