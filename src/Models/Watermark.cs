@@ -49,7 +49,7 @@ public sealed class WatermarkTemplate
     /// <summary>CustomDate时间。</summary>
     public DateTime CustomDateTime { get; set; } = DateTime.Now;
     /// <summary>日期时间格式。</summary>
-    public string DateTimeFormat { get; set; } = "yyyy/MM/dd HH:mm";
+    public string DateTimeFormat { get; set; } = WatermarkDefaults.DefaultDateTimeFormat;
 
     /// <summary>Clone。</summary>
     public WatermarkTemplate Clone() => new()
@@ -108,7 +108,7 @@ public static class WatermarkDefaults
         {
             new() { Name = "Date / time", Kind = WatermarkKind.DateTime, Pattern = WatermarkPattern.Single,
                     Position = WatermarkPosition.BottomRight, TextStyle = WatermarkTextStyle.Simple,
-                    Opacity = 0.55, Rotation = 0, FontSize = 18, DateTimeFormat = "yyyy/MM/dd HH:mm" }
+                    Opacity = 0.55, Rotation = 0, FontSize = 18, DateTimeFormat = DefaultDateTimeFormat }
         };
         return s;
     }

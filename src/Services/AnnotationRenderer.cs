@@ -398,13 +398,13 @@ public static class AnnotationRenderer
 
         SolidColorBrush brush = new(text.Color);
         brush.Freeze();
-        double dpi = 1.0;
+        double pixelsPerDip = 1.0;
         try
         {
-            var w = System.Windows.Application.Current?.MainWindow;
-            if (w != null)
+            var mainWindow = System.Windows.Application.Current?.MainWindow;
+            if (mainWindow != null)
             {
-                dpi = VisualTreeHelper.GetDpi(w).PixelsPerDip;
+                pixelsPerDip = VisualTreeHelper.GetDpi(mainWindow).PixelsPerDip;
             }
         }
         catch { }
@@ -416,7 +416,7 @@ public static class AnnotationRenderer
             typeface,
             text.FontSize,
             brush,
-            dpi);
+            pixelsPerDip);
 
         bool hasRotation = Math.Abs(text.Rotation) > 0.01;
         if (hasRotation)

@@ -179,7 +179,7 @@ public static class ClipboardImageService
             try
             {
                 EmptyClipboard();
-                var result = SetGlobal(8u, dib);
+                var result = SetGlobal(CF_DIB, dib);
 
                 if (pngFormat != 0 && png.Length != 0)
                 {
@@ -207,7 +207,7 @@ public static class ClipboardImageService
 
     private static bool SetGlobal(uint format, byte[] data)
     {
-        IntPtr handle = GlobalAlloc(2u, (nuint)data.Length);
+        IntPtr handle = GlobalAlloc(GMEM_MOVEABLE, (nuint)data.Length);
         if (handle == IntPtr.Zero)
         {
             return false;

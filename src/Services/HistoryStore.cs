@@ -15,7 +15,7 @@ using BelbeRex.Models;
 using static System.Environment;
 
 /// <summary>
-/// 截图历史。每条历史把当时的完整 BitmapSource（截图本体）加密落一份到 %AppData%\MarkPic\history\，
+/// 截图历史。每条历史把当时的完整 BitmapSource（截图本体）加密落一份到 %AppData%\BelbeRex\history\，
 /// 另存一张缩略图，并维护一份轻量的 history.json 目录。
 ///
 /// 写入放在一个有界 Channel + 单个后台消费者里串行做，调用方只做 Freeze 和入队；
@@ -29,7 +29,7 @@ public sealed class HistoryStore {
 
   private readonly string _folder;
   private readonly string _indexPath;
-  private readonly byte[] _protectionKey;
+  private readonly byte[] _legacyKey;
   private readonly Channel<WriteRequest> _writes;
   // 清理代号：每次清空历史前递增。后台任务在提交索引前再检查一次，
   // 避免清空发生在“写完文件但尚未入索引”的窗口里被复活。
@@ -45,7 +45,7 @@ public sealed class HistoryStore {
     try { Directory.CreateDirectory(_folder); } catch { }
     var machineProtectionSeed = "BelbeRex.History.v2.DPAPI" +
         Environment.MachineName + "|protection|" + Environment.UserName;
-    _protectionKey = SHA256.HashData(Encoding.UTF8.GetBytes(machineProtectionSeed));
+    _legacyKey = SHA256.HashData(Encoding.UTF8.GetBytes(machineProtectionSeed));
     _writes = System.Threading.Channels.Channel.CreateBounded<WriteRequest>(
         new BoundedChannelOptions(QueueCapacity) {
           SingleReader = true,
@@ -275,7 +275,7 @@ public sealed class HistoryStore {
 
   private byte[] UnprotectLegacy(byte[] blob) {
     using var aes = Aes.Create();
-    aes.Key = _protectionKey;
+    aes.Key = _legacyKey;
     var iv = new byte[16];
     Buffer.BlockCopy(blob, 0, iv, 0, 16);
     aes.IV = iv;

@@ -20,7 +20,7 @@ public sealed partial class SettingsStore
 
     public SettingsStore()
     {
-        // %APPDATA%\MarkPic ：AppData 根为 Roaming 标识符。
+        // %APPDATA%\BelbeRex ：AppData 根为 Roaming 标识符。
         string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         AppDirectory = Path.Combine(appData, "BelbeRex");
         UploadDirectory = Path.Combine(AppDirectory, "Upload");
@@ -77,7 +77,7 @@ public sealed partial class SettingsStore
         try
         {
             WatermarkSettings? settings = JsonSerializer.Deserialize<WatermarkSettings>(File.ReadAllText(SettingsPath), JsonOptions);
-            WatermarkSettings result = NormalizeLoaded(settings);
+            WatermarkSettings result = Normalize(settings);
             Save(result);
             return result;
         }
@@ -93,7 +93,7 @@ public sealed partial class SettingsStore
     {
         Directory.CreateDirectory(AppDirectory);
         Directory.CreateDirectory(UploadDirectory);
-        WatermarkSettings normalized = NormalizeLoaded(settings);
+        WatermarkSettings normalized = Normalize(settings);
         string json = JsonSerializer.Serialize(normalized, JsonOptions);
         File.WriteAllText(SettingsPath, json);
     }
@@ -132,7 +132,7 @@ public sealed partial class SettingsStore
         return File.Exists(destination) ? destination : string.Empty;
     }
 
-    WatermarkSettings NormalizeLoaded(WatermarkSettings? settings)
+    WatermarkSettings Normalize(WatermarkSettings? settings)
     {
         settings ??= WatermarkDefaults.Create();
         // One-shot migration: keep OCR line breaks by default.

@@ -30,7 +30,7 @@ public static class StatsService
         public const string Launch = "launch";
     }
 
-    static class Values
+    static class Editions
     {
         public const string Community = "community";
         public const string Pro = "pro";
@@ -45,7 +45,7 @@ public static class StatsService
         public string Day { get; set; } = string.Empty;
 
         /// <summary>Community or pro, derived from local activation.</summary>
-        public string Edition { get; set; } = Values.Community;
+        public string Edition { get; set; } = Editions.Community;
 
         public string? Version { get; set; }
         public string? Os { get; set; }
@@ -76,7 +76,7 @@ public static class StatsService
                 InstallId = settings.StatsInstallId,
                 Event = Events.Launch,
                 Day = today,
-                Edition = isPro ? Values.Pro : Values.Community,
+                Edition = isPro ? Editions.Pro : Editions.Community,
                 Version = clientVersion,
                 Os = Environment.OSVersion.Version.ToString(),
                 Lang = LocalizationService.CurrentLanguage,

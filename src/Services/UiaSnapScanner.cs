@@ -9,7 +9,7 @@ namespace BelbeRex.Services;
 /// </summary>
 public static class UiaSnapScanner
 {
-    private const int MaxWindows = 4000;
+    private const int MaxRects = 4000;
     private const int MaxPerWindow = 1_200;
 
     // 除数量上限外，再将遍历深度限制在 16 层。
@@ -28,7 +28,7 @@ public static class UiaSnapScanner
 
         foreach (var hwnd in windows)
         {
-            if (total >= MaxWindows)
+            if (total >= MaxRects)
             {
                 break;
             }
@@ -62,7 +62,7 @@ public static class UiaSnapScanner
                 // 控件树可能已变化，继续处理已入栈的节点。
             }
 
-            while (stack.Count > 0 && total < MaxWindows && perWindow < MaxPerWindow)
+            while (stack.Count > 0 && total < MaxRects && perWindow < MaxPerWindow)
             {
                 var (element, depth) = stack.Pop();
 
@@ -72,7 +72,7 @@ public static class UiaSnapScanner
 
                     if (!bounds.IsEmpty && bounds.Width >= 10 && bounds.Height >= 8)
                     {
-                        var mapped = MapPhysicsToOverlay(bounds, fromDevice, offsetX, offsetY);
+                        var mapped = MapPhysicalToOverlay(bounds, fromDevice, offsetX, offsetY);
 
                         if (mapped.IntersectsWith(overlayArea))
                         {
@@ -100,7 +100,7 @@ public static class UiaSnapScanner
         return rects;
     }
 
-    private static Rect MapPhysicsToOverlay(Rect rect, Matrix fromDevice, double offsetX, double offsetY)
+    private static Rect MapPhysicalToOverlay(Rect rect, Matrix fromDevice, double offsetX, double offsetY)
     {
         var topLeft = fromDevice.Transform(new Point(rect.Left, rect.Top));
         var bottomRight = fromDevice.Transform(new Point(rect.Right, rect.Bottom));
