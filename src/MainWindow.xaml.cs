@@ -142,7 +142,7 @@ public partial class MainWindow : Window
         if (!_updateAvailable)
         {
             _updateAvailable = true;
-            BuildTrayMenu();
+            RefreshTrayTooltip();
             ApplyTrayUpdateBadge();
         }
 
@@ -187,9 +187,9 @@ public partial class MainWindow : Window
         _trayIcon = new WindowsTrayIcon(new WindowInteropHelper(this).Handle, icon, TrayTooltipText(), 1u);
         _trayIcon.LeftClick += () => Dispatcher.BeginInvoke(new Action(StartCapture));
         _trayIcon.RightClick += () => Dispatcher.BeginInvoke(new Action(ShowTrayMenu));
-        BuildTrayMenu();
+        RefreshTrayTooltip();
         // 语言切换时刷新托盘提示（菜单弹出时按当前语言重建）
-        BelbeRex.Services.LocalizationService.LanguageChanged += () => Dispatcher.BeginInvoke(new Action(BuildTrayMenu));
+        BelbeRex.Services.LocalizationService.LanguageChanged += () => Dispatcher.BeginInvoke(new Action(RefreshTrayTooltip));
     }
 
     private void ShowTrayMenu()
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
         return entries;
     }
 
-    private void BuildTrayMenu()
+    private void RefreshTrayTooltip()
     {
         if (_trayIcon == null) return;
         _trayIcon.Tooltip = TrayTooltipText();
@@ -507,7 +507,7 @@ public partial class MainWindow : Window
                 _settings = settings;
                 UnregisterHotkeys();
                 RegisterHotkeys();
-                BuildTrayMenu();
+                RefreshTrayTooltip();
             };
         }
         if (focusGeneral)

@@ -34,7 +34,7 @@ public partial class SubtitleBarWindow : Window
         // 合成背景设为透明，再按当前层级刷一遍画刷
         if (PresentationSource.FromVisual(this) is System.Windows.Interop.HwndSource hw && hw.CompositionTarget != null)
             hw.CompositionTarget.BackgroundColor = Colors.Transparent;
-        ApplyOverlay(_level);
+        ApplyBackgroundOpacity(_level);
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -145,12 +145,12 @@ public partial class SubtitleBarWindow : Window
         // 预设：按菜单项 Tag 设置整体背景层级
         if (sender is MenuItem mi && mi.Tag is string t && double.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v))
         {
-            ApplyOverlay(v);
+            ApplyBackgroundOpacity(v);
         }
     }
 
     // 整体背景层级：背景 = 深灰底色 (43,47,54)，仅 Alpha = level×255
-    private void ApplyOverlay(double level)
+    private void ApplyBackgroundOpacity(double level)
     {
         _level = System.Math.Clamp(level, 0.1, 1.0);
         byte ba = (byte)System.Math.Round(_level * 255);

@@ -143,13 +143,13 @@ internal sealed class WindowsTrayIcon : IDisposable
         return CopyIcon(LoadIcon(nint.Zero, new nint(IDI_APPLICATION)));
     }
 
-    private void ModifyNoRecreate(uint u旗)
+    private void ModifyNoRecreate(uint flags)
     {
         if (!added)
         {
             return;
         }
-        var nid = BuildNotifyIconData(u旗);
+        var nid = BuildNotifyIconData(flags);
         Shell_NotifyIcon(NIM_MODIFY, ref nid);
     }
 
@@ -179,10 +179,10 @@ internal sealed class WindowsTrayIcon : IDisposable
     #region P/Invoke
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool Shell_NotifyIcon(uint u命令, ref NOTIFYICONDATA data);
+    private static extern bool Shell_NotifyIcon(uint dwMessage, ref NOTIFYICONDATA data);
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-    private static extern uint ExtractIconEx(string sz文件名, int i位置, nint[] phIconLarge, nint[] phIconSmall, uint n数量);
+    private static extern uint ExtractIconEx(string lpszFile, int nIconIndex, nint[] phIconLarge, nint[] phIconSmall, uint nIcons);
 
     [DllImport("user32.dll")]
     private static extern nint LoadIcon(nint hInstance, nint lpIconName);
