@@ -29,8 +29,7 @@ public static class FrameStability
 
     public static bool IsStable(byte[] a, byte[] b, int stride)
     {
-        double c, d;
-        return IsStable(a, b, stride, out c, out d);
+        return IsStable(a, b, stride, out _, out _);
     }
 
     /// <summary>

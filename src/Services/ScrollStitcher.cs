@@ -107,17 +107,17 @@ public sealed class ScrollStitcher
         var scrollMatch = FindBestMatch(
             _previousBytes!, bytes, _frameWidth, stride, height,
             fixedTop, fixedBottom, _lastAcceptedDelta, out var repeatAmbiguous);
-        var diagnosticTop = Math.Min(height - 1, Math.Max(0, fixedTop));
-        var diagnosticBottom = Math.Max(diagnosticTop + 1, height - fixedBottom);
+        var searchTop = Math.Min(height - 1, Math.Max(0, fixedTop));
+        var searchBottom = Math.Max(searchTop + 1, height - fixedBottom);
         if (scrollMatch is { } uncertainMatch)
         {
-            if (FindUltraFineMatch(_previousBytes!, bytes, _frameWidth, stride, diagnosticTop, diagnosticBottom, uncertainMatch.Delta) is { } refinedMatch)
+            if (FindUltraFineMatch(_previousBytes!, bytes, _frameWidth, stride, searchTop, searchBottom, uncertainMatch.Delta) is { } refinedMatch)
                 scrollMatch = refinedMatch;
         }
         else if (!repeatAmbiguous)
         {
-            scrollMatch = RefineSubpixelMatch(
-                _previousBytes!, bytes, _frameWidth, stride, diagnosticTop, diagnosticBottom,
+            scrollMatch = FindCorrelationMatch(
+                _previousBytes!, bytes, _frameWidth, stride, searchTop, searchBottom,
                 _lastAcceptedDelta);
         }
 
@@ -360,10 +360,10 @@ public sealed class ScrollStitcher
         var lastFrame = new CapturedFrame(_previousBytes!, 0, 0, 0, 0);
         var start = fromTop ? 0 : _frameHeight - height;
         var end = fromTop ? height : _frameHeight;
-        var comparableRows = Math.Max(1, height / 64);
+        var rowStep = Math.Max(1, height / 64);
         var comparable = 0;
         var identical = 0;
-        for (var row = start; row < end; row += comparableRows)
+        for (var row = start; row < end; row += rowStep)
         {
             if (!TryGetFrameRow(first, row, out var firstOffset) ||
                 !TryGetFrameRow(lastFrame, row, out var lastOffset))
@@ -444,7 +444,7 @@ public sealed class ScrollStitcher
             ? Math.Clamp(predictedDelta, 96, 360)
             : 0;
         if (predictedDelta > 0 &&
-            FindBestMatchForHeight(
+            FindBestMatchInRange(
                 previous,
                 current,
                 width,
@@ -454,7 +454,7 @@ public sealed class ScrollStitcher
                 Math.Max(1, predictedDelta - guidedRadius),
                 Math.Min(maximumDelta, predictedDelta + guidedRadius),
                 predictedDelta,
-                bandStep: 1) is { } guidedMatch &&
+                deltaStep: 1) is { } guidedMatch &&
             guidedMatch.Score <= AmbiguousScoreLimit)
         {
             if (IsConfidentPeak(previous, current, width, stride, topStart, topEnd, guidedMatch))
@@ -502,9 +502,9 @@ public sealed class ScrollStitcher
 
         if (best is null || best.Value.Score > AmbiguousScoreLimit)
         {
-            var broadFallback = FindBestMatchForHeight(
+            var broadFallback = FindBestMatchInRange(
                 previous, current, width, stride, topStart, topEnd, 1, maximumDelta,
-                predictedDelta, bandStep: 1);
+                predictedDelta, deltaStep: 1);
             if (broadFallback is not null && (best is null || broadFallback.Value.Score < best.Value.Score))
                 best = broadFallback;
         }
@@ -621,7 +621,7 @@ public sealed class ScrollStitcher
         return false;
     }
 
-    private static CandidateMatch? FindBestMatchForHeight(
+    private static CandidateMatch? FindBestMatchInRange(
         byte[] previous,
         byte[] current,
         int width,
@@ -631,10 +631,10 @@ public sealed class ScrollStitcher
         int startDelta,
         int endDelta,
         int predictedDelta,
-        int bandStep)
+        int deltaStep)
     {
         CandidateMatch? best = null;
-        for (var delta = startDelta; delta <= endDelta; delta += bandStep)
+        for (var delta = startDelta; delta <= endDelta; delta += deltaStep)
         {
             var mismatch = ComputeOverlapMismatch(
                 previous, current, width, stride, topStart, topEnd, delta);
@@ -758,7 +758,7 @@ public sealed class ScrollStitcher
         if (repeatMeasurement.ComparableBlocks < MinimumComparableBlocks || repeatMeasurement.Mean >= MinimumRepeatCorrelation)
             return null;
 
-        if (RefineSubpixelMatch(previous, current, width, stride, topStart, topEnd, 0) is not { } correlatedMatch ||
+        if (FindCorrelationMatch(previous, current, width, stride, topStart, topEnd, 0) is not { } correlatedMatch ||
             correlatedMatch.Delta == matchedDelta)
             return null;
 
@@ -768,7 +768,7 @@ public sealed class ScrollStitcher
             : null;
     }
 
-    private static CandidateMatch? RefineSubpixelMatch(
+    private static CandidateMatch? FindCorrelationMatch(
         byte[] previous,
         byte[] current,
         int width,
@@ -924,7 +924,7 @@ public sealed class ScrollStitcher
 
     private static int ClampFixedBand(int fixedBand, int delta, int height)
     {
-        if (fixedBand < 24)
+        if (fixedBand < MinimumFixedPixels)
             return 0;
         var supportedByMotion = Math.Max(24, height / 2);
         return Math.Min(fixedBand, supportedByMotion);

@@ -220,7 +220,7 @@ namespace BelbeRex.Services.Ocr
                     double overlap = Math.Min(last.Bottom, bottom) -
                                      Math.Max(last.Top, top);
                     double minH = Math.Min(last.Bottom - last.Top, bottom - top);
-                    if (minH > 0 && overlap >= 0.5 * minH)
+                    if (minH > 0 && overlap >= RowOverlapFactor * minH)
                     {
                         last.Blocks.Add(block);
                         last.Top = Math.Min(last.Top, top);
@@ -246,7 +246,7 @@ namespace BelbeRex.Services.Ocr
             double overlap = Math.Min(rowBounds.Bottom, rect.Bottom) -
                              Math.Max(rowBounds.Top, rect.Top);
             double minH = Math.Min(rowBounds.Height, rect.Height);
-            return minH > 0 && overlap >= 0.5 * minH;
+            return minH > 0 && overlap >= RowOverlapFactor * minH;
         }
 
         private static List<OcrLayoutParagraph> GroupParagraphs(

@@ -131,7 +131,7 @@ public sealed class PaddleLocalOcrProvider : IOcrProvider
         }
         result.PlainText = string.Join("\n", lines);
 
-        // OCR-8:启发式表格还原(可选,失败静默)。
+        // 启发式表格还原(可选,失败静默)。
         if (options.ExtractTables)
         {
             var extraction = TableExtractor.TryExtract(result.Blocks);

@@ -3,7 +3,7 @@ namespace BelbeRex.Services.Ocr;
 public sealed record TableExtraction(string Markdown, IReadOnlyList<OcrBlock> Cells);
 
 /// <summary>
-/// 启发式表格还原(OCR-8):把 OCR 块的版面坐标还原成带竖线的 Markdown 表格——
+/// 启发式表格还原:把 OCR 块的版面坐标还原成带竖线的 Markdown 表格——
 /// 同一行(Y 中心相近)的块成一行,相近的 X 位置成一列。
 /// 宁可返回 null 也别输出看起来像表格却类似一团糟的结果。
 /// </summary>
