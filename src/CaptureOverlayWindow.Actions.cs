@@ -309,7 +309,17 @@ public partial class CaptureOverlayWindow
             return;
         }
 
-        ClipboardImageService.SetImage(bitmap);
+        try
+        {
+            ClipboardImageService.SetImage(bitmap);
+        }
+        catch (Exception ex)
+        {
+            // The capture stays open so that the copy can be tried again.
+            CrashLogger.Log(ex, "Copy");
+            MessageBox.Show(this, ex.Message, LocalizationService.T("History.Src.Copy"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         TryAutoSaveSilent(bitmap);
         Close();
     }
@@ -422,6 +432,7 @@ public partial class CaptureOverlayWindow
         catch (Exception ex)
         {
             CrashLogger.Log(ex, "AutoCopy");
+            MessageBox.Show(this, ex.Message, LocalizationService.T("History.Src.Copy"), MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         Close();
@@ -497,7 +508,15 @@ public partial class CaptureOverlayWindow
             var resultBitmap = longScreenshot.Result;
             if (resultBitmap != null)
             {
-                ClipboardImageService.SetImage(resultBitmap);
+                try
+                {
+                    ClipboardImageService.SetImage(resultBitmap);
+                }
+                catch (Exception ex)
+                {
+                    CrashLogger.Log(ex, "LongShot.Copy");
+                    MessageBox.Show(ex.Message, LocalizationService.T("History.Src.Copy"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
                 AddLongScreenshotHistory(resultBitmap, selection);
 
                 var dialog = new Microsoft.Win32.SaveFileDialog
@@ -616,7 +635,17 @@ public partial class CaptureOverlayWindow
             var bitmap = RenderSelectedImage();
             if (bitmap != null)
             {
-                ClipboardImageService.SetImage(bitmap);
+                try
+                {
+                    ClipboardImageService.SetImage(bitmap);
+                }
+                catch (Exception ex)
+                {
+                    // The capture stays open so that the region isn't lost.
+                    CrashLogger.Log(ex, "Copy");
+                    MessageBox.Show(this, ex.Message, LocalizationService.T("History.Src.Copy"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
                 TryAutoSaveSilent(bitmap);
             }
         }

@@ -415,7 +415,7 @@ public partial class CaptureOverlayWindow
         for (int i = _stickers.Count - 1; i >= 0; i--)
         {
             // 命中整张贴纸矩形即可选中。
-            if (_stickers[i].Bounds.Contains(point)) { return _stickers[i]; }
+            if (_stickers[i].Bounds.Contains(UnrotatePoint(point, _stickers[i].Center, _stickers[i].Rotation))) { return _stickers[i]; }
         }
         return null;
     }

@@ -848,7 +848,7 @@ public partial class DrawingBoardWindow : Window
 
         if (currentPoint is { } point)
             BoardSurface.LaserPoint = point;
-        else if (_laserTrail.Count == 0)
+        else if (_laserTrail.Count == 0 && !_laserPressed)
         {
             _laserFadeTimer.Stop();
             BoardSurface.LaserPoint = null;

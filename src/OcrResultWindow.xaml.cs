@@ -352,8 +352,10 @@ namespace BelbeRex
             Overlay.SetHighlight(bounds);
 
             var lineText = row?.Text;
-            CopyText((string.IsNullOrWhiteSpace(lineText) ? block.Text : lineText));
-            Flash(LocalizationService.T("Ocr.Copied"));
+            if (CopyText((string.IsNullOrWhiteSpace(lineText) ? block.Text : lineText)))
+            {
+                Flash(LocalizationService.T("Ocr.Copied"));
+            }
 
             if (row == null || _showingTranslation || !_linkValid)
             {
@@ -377,8 +379,10 @@ namespace BelbeRex
         {
             var row = _layout.RowOf(block);
             var lineText = row?.Text;
-            CopyText((string.IsNullOrWhiteSpace(lineText) ? block.Text : lineText));
-            Flash(LocalizationService.T("Ocr.Copied"));
+            if (CopyText((string.IsNullOrWhiteSpace(lineText) ? block.Text : lineText)))
+            {
+                Flash(LocalizationService.T("Ocr.Copied"));
+            }
         }
 
         private void OnMarqueeCompleted(IReadOnlyList<OcrBlock> blocks)
@@ -407,8 +411,10 @@ namespace BelbeRex
             {
                 return;
             }
-            CopyText(sb.ToString());
-            Flash(LocalizationService.T("Ocr.Copied"));
+            if (CopyText(sb.ToString()))
+            {
+                Flash(LocalizationService.T("Ocr.Copied"));
+            }
         }
 
     #endregion
@@ -773,8 +779,10 @@ namespace BelbeRex
         private void CopyAll_Click(object sender, RoutedEventArgs e)
         {
             // If text is selected, copy just that portion (to copy only part); otherwise copy everything
-            CopyText(string.IsNullOrEmpty(ResultBox.SelectedText) ? ResultBox.Text : ResultBox.SelectedText);
-            Flash(LocalizationService.T("Ocr.Copied"));
+            if (CopyText(string.IsNullOrEmpty(ResultBox.SelectedText) ? ResultBox.Text : ResultBox.SelectedText))
+            {
+                Flash(LocalizationService.T("Ocr.Copied"));
+            }
         }
 
         /// <summary>
@@ -844,7 +852,7 @@ namespace BelbeRex
             Close();
         }
 
-        private static void CopyText(string text)
+        private bool CopyText(string text)
         {
             try
             {
@@ -852,9 +860,12 @@ namespace BelbeRex
                 {
                     Clipboard.SetText(text);
                 }
+                return true;
             }
-            catch
+            catch (Exception ex)
             {
+                Flash(ex.Message);
+                return false;
             }
         }
 

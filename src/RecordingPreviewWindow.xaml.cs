@@ -34,6 +34,7 @@ namespace BelbeRex
                 try { Player.Source = new Uri(_tempMp4); Player.Play(); }
                 catch (Exception ex) { CrashLogger.Log(ex, "RecPreview.Load"); }
             };
+            Closing += (_, e) => e.Cancel = _busy;
             Closed += (_, _) => Cleanup();
         }
 
@@ -126,6 +127,7 @@ namespace BelbeRex
             // 同时把文件放进剪贴板（CF_HDROP）：Ctrl+V 可直接粘贴发送
             TrySetClipboardFile(target);
             OpenInExplorerSelect(target);
+            _busy = false;
             Close();
         }
 

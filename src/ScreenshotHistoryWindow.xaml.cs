@@ -337,7 +337,11 @@ public partial class ScreenshotHistoryWindow : Window
             ClipboardImageService.SetImage(full);
             CountText.Text = LocalizationService.T("History.Copied");
         }
-        catch (Exception ex) { CrashLogger.Log(ex, "History.Use"); }
+        catch (Exception ex)
+        {
+            CrashLogger.Log(ex, "History.Use");
+            MessageBox.Show(this, ex.Message, LocalizationService.T("History.Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void SaveEntry(HistoryEntry e)

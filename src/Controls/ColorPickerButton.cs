@@ -62,6 +62,9 @@ public class ColorPickerButton : Button
 
         _popup.PlacementTarget = this;
         _popup.Child = BuildPalette();
+        // 色板打开时按钮不接收点击：点按钮只由色板的外部点击关闭，不会随即又被打开。
+        _popup.Opened += (_, _) => IsHitTestVisible = false;
+        _popup.Closed += (_, _) => IsHitTestVisible = true;
         ShowSelectedColor();
     }
 

@@ -108,7 +108,7 @@ public static class ClipboardImageService
             encoder.Save(memoryStream);
             pngBytes = memoryStream.ToArray();
             memoryStream.Position = 0L;
-            dataObject.SetData(GlobalConfig.PNG_FORMAT, memoryStream, autoConvert: false);
+            dataObject.SetData(GlobalConfig.PNG_FORMAT, new MemoryStream(pngBytes), autoConvert: false);
 
             dataObject.SetData(GlobalConfig.CF_PNG, new MemoryStream(pngBytes), autoConvert: false);
         }
@@ -138,7 +138,7 @@ public static class ClipboardImageService
             {
                 Clipboard.SetDataObject(dataObject, copy: true);
             }
-            catch (System.Runtime.InteropServices.COMException)
+            catch (System.Runtime.InteropServices.COMException) when (i < 4)
             {
                 System.Threading.Thread.Sleep(60);
                 continue;

@@ -238,7 +238,7 @@ public sealed partial class SettingsStore
             template.DateTimeFormat = (template.DateTimeFormat ?? string.Empty)
                 .Replace("年", "-")
                 .Replace("月", "-")
-                .Replace("日", "-")
+                .Replace("日", "")
                 .Trim();
             if (string.IsNullOrWhiteSpace(template.DateTimeFormat))
             {

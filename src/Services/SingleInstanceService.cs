@@ -1,16 +1,17 @@
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 
 namespace BelbeRex.Services;
 
 /// <summary>
-/// Ensures only one BelbeRex instance runs at a time.
+/// Ensures only one BelbeRex instance runs at a time in each signed-in session.
 /// A second launch forwards its arguments over a named pipe to the running instance.
 /// </summary>
 public sealed class SingleInstanceService : IDisposable
 {
-    const string MutexName = "Global\\BelbeRex_SingleInstance_v1";
-    const string PipeName = "BelbeRex_Pipe_v1";
+    const string MutexName = "Local\\BelbeRex_SingleInstance_v1";
+    static readonly string PipeName = "BelbeRex_Pipe_v1_" + Process.GetCurrentProcess().SessionId;
 
     Mutex? _mutex;
     CancellationTokenSource? _listenerCts;

@@ -263,11 +263,13 @@ public partial class BatchWatermarkWindow : Window
         string suffix = SuffixBox.Text?.Trim() ?? "";
         StartButton.IsEnabled = false;
         Progress.Value = 0;
-        int total = _files.Count, ok = 0, fail = 0;
+        var files = _files.ToList();
+        var targets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        int total = files.Count, ok = 0, fail = 0;
 
-        for (int i = 0; i < _files.Count; i++)
+        for (int i = 0; i < total; i++)
         {
-            var src = _files[i];
+            var src = files[i];
             try
             {
                 // Якщо вивід у ту саму папку, що й джерело — суфікс усе одно потрібен, інакше перезапис.
@@ -277,6 +279,8 @@ public partial class BatchWatermarkWindow : Window
 
                 string newName = Path.GetFileNameWithoutExtension(src.Path) + sfx + ext;
                 string target = Path.Combine(outputDir, newName);
+                for (int n = 1; !targets.Add(target); n++)
+                    target = Path.Combine(outputDir, $"{Path.GetFileNameWithoutExtension(newName)}_{n}{ext}");
                 var rendered = RenderWatermarked(src.Path);
                 OutputService.Save(rendered, target, jpgQuality: 92);
                 ok++;
