@@ -309,19 +309,31 @@ public partial class CaptureOverlayWindow
             return;
         }
 
-        try
+        if (!TryCopyCapture(bitmap))
         {
-            ClipboardImageService.SetImage(bitmap);
-        }
-        catch (Exception ex)
-        {
-            // The capture stays open so that the copy can be tried again.
-            CrashLogger.Log(ex, "Copy");
-            MessageBox.Show(this, ex.Message, LocalizationService.T("History.Src.Copy"), MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         TryAutoSaveSilent(bitmap);
         Close();
+    }
+
+    /// <summary>
+    /// Copy the capture to the clipboard. A failure is shown and false returned,
+    /// so that the caller keeps the capture open and the copy can be tried again.
+    /// </summary>
+    private bool TryCopyCapture(BitmapSource bitmap)
+    {
+        try
+        {
+            ClipboardImageService.SetImage(bitmap);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            CrashLogger.Log(ex, "Copy");
+            MessageBox.Show(this, ex.Message, LocalizationService.T("History.Src.Copy"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
     }
 
     private bool TryAutoSaveSilent(BitmapSource bitmap)
@@ -635,15 +647,8 @@ public partial class CaptureOverlayWindow
             var bitmap = RenderSelectedImage();
             if (bitmap != null)
             {
-                try
+                if (!TryCopyCapture(bitmap))
                 {
-                    ClipboardImageService.SetImage(bitmap);
-                }
-                catch (Exception ex)
-                {
-                    // The capture stays open so that the region isn't lost.
-                    CrashLogger.Log(ex, "Copy");
-                    MessageBox.Show(this, ex.Message, LocalizationService.T("History.Src.Copy"), MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
                 TryAutoSaveSilent(bitmap);
